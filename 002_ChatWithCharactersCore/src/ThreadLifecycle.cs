@@ -23,7 +23,7 @@ public interface IClipboardBackend
 }
 
 
-public enum SessionState { Selecting, Running, Switching, Saving, Exiting, Faulted, Closed }
+public enum SessionState { Idle, Selecting, Running, Switching, Saving, Exiting, Faulted, Closed }
 public interface IClock { DateTimeOffset UtcNow { get; } }
 public interface IPlaybackClock { TimeSpan Elapsed { get; } Task Delay(TimeSpan duration, CancellationToken token); }
 public interface IAudioGainNormalizer { Task<double> GetGainAsync(string path, CancellationToken token); }
