@@ -37,19 +37,57 @@ internal sealed class LoopingVideoDecoder : IDisposable
         SingleReader = true, SingleWriter = true, FullMode = BoundedChannelFullMode.Wait
     });
     private readonly CancellationTokenSource stop = new();
+    private readonly TaskCompletionSource opened = new();
+    private readonly System.Diagnostics.Stopwatch playback = new();
     internal ChannelReader<Frame> Frames => frames.Reader;
-    internal CancellationToken Token => stop.Token;
+    /// <summary>Kept as a token, which stays readable after ReleaseCancellation disposes its source.</summary>
+    internal CancellationToken Token { get; }
     internal Task Completion { get; }
+    /// <summary>Size of the frames being read; the constructor returns once the reader reports it.</summary>
+    internal int Width { get; private set; }
+    internal int Height { get; private set; }
+    /// <summary>Frames are copied top-down with no padding, four bytes per pixel.</summary>
+    internal int BytesPerLine => Width * 4;
+    /// <summary>The playback clock, started when the first frame is handed out.</summary>
+    internal TimeSpan PlaybackElapsed => playback.Elapsed;
+    /// <summary>Length of the passes before the current frame's, so Position + Delay is its Due time.</summary>
+    internal TimeSpan Delay { get; private set; }
+    /// <summary>
+    /// Waits on the calling thread until the worker has opened the file and read the output size,
+    /// so the caller can create its surface; an open failure is thrown here.
+    /// </summary>
     internal LoopingVideoDecoder(string path)
     {
+        Token = stop.Token;
         Completion = Task.Factory.StartNew(() => Decode(path), CancellationToken.None,
             TaskCreationOptions.LongRunning, TaskScheduler.Default);
+        opened.Task.GetAwaiter().GetResult();
     }
     /// <summary>
-    /// Only signals the worker; the token source is disposed separately by ReleaseCancellation,
-    /// after the worker no longer uses it.
+    /// Signals the worker; the token source is disposed by ReleaseCancellation once the worker has
+    /// ended and no longer uses it.
     /// </summary>
-    public void Dispose() => stop.Cancel();
+    public void Dispose()
+    {
+        stop.Cancel();
+        Completion.ContinueWith(_ => ReleaseCancellation(), TaskScheduler.Default);
+    }
+    /// <summary>
+    /// Hands out each frame at its Due time on the playback clock. A frame held while waiting is
+    /// disposed when the wait is cancelled.
+    /// </summary>
+    internal async IAsyncEnumerable<Frame> ReadFramesAsync()
+    {
+        await foreach (var frame in frames.Reader.ReadAllAsync(Token))
+        {
+            if (!playback.IsRunning) playback.Start();
+            var wait = TimeSpan.FromTicks(frame.Due) - playback.Elapsed;
+            try { if (wait > TimeSpan.Zero) await Task.Delay(wait, Token); }
+            catch { frame.Dispose(); throw; }
+            (Width, Height, Delay) = (frame.Width, frame.Height, TimeSpan.FromTicks(frame.Due) - frame.Position);
+            yield return frame;
+        }
+    }
     internal void ReleaseCancellation() => stop.Dispose();
     private void Decode(string path)
     {
@@ -81,6 +119,8 @@ internal sealed class LoopingVideoDecoder : IDisposable
             MediaFoundationNative.Check(type.SetGUID(ref subtypeKey, ref subtype));
             MediaFoundationNative.Check(reader.SetCurrentMediaType(FirstVideo, nint.Zero, type));
             var format = Format(reader);
+            (Width, Height) = (format.Width, format.Height);
+            opened.SetResult();
             var loop = 0;
             long loopDuration = 0, previous = 0;
             long? first = null;
@@ -157,6 +197,7 @@ internal sealed class LoopingVideoDecoder : IDisposable
         }
         catch (Exception exception)
         {
+            opened.TrySetException(exception);
             frames.Writer.TryComplete(exception);
         }
         finally
@@ -173,6 +214,8 @@ internal sealed class LoopingVideoDecoder : IDisposable
                 // Runs even if COM release throws, so the reader never waits on a channel that
                 // never completes.
                 frames.Writer.TryComplete();
+                // Frames the reader never took go back to the pool; this worker was their only writer.
+                while (frames.Reader.TryRead(out var left)) left.Dispose();
                 Interlocked.Decrement(ref activeWorkers);
             }
         }
@@ -220,7 +263,7 @@ internal sealed class LoopingVideoDecoder : IDisposable
                 if ((long)absoluteStride * (format.Height - 1) + row > current)
                     throw new InvalidDataException("動画フレームのバッファが不足しています。");
                 // The pooled array may be larger than needed; readers must use Width and Height,
-                // not Pixels.Length.
+                // not Buffer.Length.
                 var pixels = ArrayPool<byte>.Shared.Rent(checked(row * format.Height));
                 try
                 {
@@ -254,13 +297,13 @@ internal sealed class LoopingVideoDecoder : IDisposable
         public Frame(byte[] pixels, int width, int height, long position, long due, int loop,
             double decodeMilliseconds)
         {
-            Pixels = pixels; Width = width; Height = height; Position = position; Due = due;
+            Buffer = pixels; Width = width; Height = height; Position = TimeSpan.FromTicks(position); Due = due;
             Loop = loop; DecodeMilliseconds = decodeMilliseconds;
         }
-        internal byte[] Pixels { get; }
+        internal byte[] Buffer { get; }
         internal int Width { get; }
         internal int Height { get; }
-        internal long Position { get; }
+        internal TimeSpan Position { get; }
         internal long Due { get; }
         internal int Loop { get; }
         internal double DecodeMilliseconds { get; }
@@ -269,7 +312,7 @@ internal sealed class LoopingVideoDecoder : IDisposable
             // Exchange makes Dispose idempotent so the array goes back to the pool and the count
             // drops only once.
             if (Interlocked.Exchange(ref disposed, 1) != 0) return;
-            ArrayPool<byte>.Shared.Return(Pixels);
+            ArrayPool<byte>.Shared.Return(Buffer);
             Interlocked.Decrement(ref liveFrames);
         }
     }

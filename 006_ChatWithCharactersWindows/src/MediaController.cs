@@ -188,6 +188,8 @@ public sealed class MediaController : IDisposable
         image.Stretch = stretch;
         LoopingVideoDecoder mine = new(path);
         video = mine;
+        // One surface at the video's size for the whole playback; the pump writes every frame into it.
+        image.Source = new WriteableBitmap(mine.Width, mine.Height, 96, 96, PixelFormats.Bgr32, null);
         ObserveVideo(PumpVideoAsync(mine, path, settings, id));
     }
     /// <summary>
@@ -212,7 +214,7 @@ public sealed class MediaController : IDisposable
                     VideoOpenNotifications++;
                     // Sound starts only after the first frame decodes. The video and its sound
                     // therefore begin together, and a file that cannot decode never opens audio.
-                    ObserveVideo(RestartVideoSoundAsync(path, mine, id));
+                    if (!settings.VideoMuted) ObserveVideo(RestartVideoSoundAsync(path, mine, id));
                     SetMessage("再生中");
                 }
                 Stopwatch frameBudget = Stopwatch.StartNew();
@@ -240,14 +242,14 @@ public sealed class MediaController : IDisposable
                 }
                 finally
                 {
-                    VideoPosition = frame.Position;
+                    VideoPosition = frame.Position; VideoLoops = frame.Loop;
                     VideoDecodeMilliseconds = frameBudget.Elapsed.TotalMilliseconds;
                     frame.Dispose();
                 }
             }
         }
         catch (OperationCanceledException) when (mine.Token.IsCancellationRequested) { }
-        catch (Exception exception) when (Recoverable(exception) && id == generation && !ReferenceEquals(video, mine))
+        catch (Exception exception) when (Recoverable(exception) && id == generation && ReferenceEquals(video, mine))
         {
             SetMessage("動画をデコードできません。" + exception.Message, true);
         }
