@@ -10,9 +10,9 @@ public interface IUiInteraction
     /// showing windows.
     /// </summary>
     bool Confirm(string message, string confirmLabel = "実行する");
-    string Conflict(SettingsConflictException conflict);
-    string Name(string initial);
+    string? Conflict(SettingsConflictException conflict);
+    string? Name(string initial);
     string[] OpenFiles(string kind, bool multiple = false, string? initialDirectory = null);
-    string SaveFile(string name);
-    string Color(string current);
+    string? SaveFile(string name);
+    string? Color(string current);
 }

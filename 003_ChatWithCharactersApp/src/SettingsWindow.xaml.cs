@@ -335,8 +335,8 @@ public partial class SettingsWindow : Window
             if (overwrite && !interaction.Confirm("同名のZIPがあります。検証に成功した後で置き換えますか？", "実行する")) return;
             await Package(token => Editor.ExportAsync(file, overwrite, token));
         });
-    private void Add_Click(object sender, RoutedEventArgs e) => Ui(Editor.Add);
-    private void Duplicate_Click(object sender, RoutedEventArgs e) => Ui(Editor.Duplicate);
+    private void Add_Click(object sender, RoutedEventArgs e) => Ui(() => Editor.Add());
+    private void Duplicate_Click(object sender, RoutedEventArgs e) => Ui(() => Editor.Duplicate());
     private void Rename_Click(object sender, RoutedEventArgs e)
     {
         DetailsTabs.SelectedIndex = 0;

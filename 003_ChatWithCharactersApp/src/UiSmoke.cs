@@ -22,7 +22,7 @@ static partial class UiSmoke
     /// reports to the diagnostics folder. Each check depends on state left by the earlier ones, so
     /// steps cannot be reordered freely. The first failing check throws and ends the run.
     /// </summary>
-    public static async Task RunAsync(MainWindow main, AppPaths paths)
+    public static async Task RunAsync(MainWindow main, PortablePaths paths)
     {
     Directory.CreateDirectory(paths.Diagnostics);
     var results = new List<string>();
