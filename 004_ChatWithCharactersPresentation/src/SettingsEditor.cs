@@ -30,7 +30,9 @@ public sealed class SettingsEditor : ObservableObject, IAsyncDisposable
     public string StateLabel => busy ? "処理中です。編集は停止しています。" : session.Baseline.ReadOnly ? "未対応の全体設定のため読取り専用です。" : !HasChanges ? "保存済みです。" : $"未保存の変更があります。仮インポート{session.PendingImportCount}件。上部の保存で確定します。";
     public string Message { get => message; private set { message = value; Changed(); } }
     public string Startup { get => startup; set { startup = value; Changed(); NotifyState(); } }
-    public Guid DefaultModeId { get => defaultModeId; set { defaultModeId = value; Changed(); NotifyState(); } }
+    public Guid DefaultModeId { get => defaultModeId; set { defaultModeId = value; Changed(); Changed(nameof(DefaultModeChoice)); NotifyState(); } }
+    /// <summary>The default-mode selector's binding: it writes null while Modes is rebuilt, which is ignored.</summary>
+    public Guid? DefaultModeChoice { get => DefaultModeId; set { if (value is { } id) DefaultModeId = id; } }
     public string ModeFade { get => modeFade; set { modeFade = value; Changed(); NotifyState(); } }
     public string ExitFade { get => exitFade; set { exitFade = value; Changed(); NotifyState(); } }
     public void Notify(string message) => Message = message;
