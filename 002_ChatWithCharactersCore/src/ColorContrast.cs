@@ -16,7 +16,7 @@ public static class ColorContrast
     /// themes, then white, then black, the first that reaches it. One of white and black always does.
     /// </summary>
     public static string Readable(string foregroundHex, string backgroundHex)
-        => new[] { foregroundHex.ToUpperInvariant(), "#101216", "#FFFFFF" }
+        => new[] { foregroundHex, "#101216", "#FFFFFF" }
             .FirstOrDefault(candidate => Ratio(candidate, backgroundHex) >= 4.5) ?? "#000000";
 
     private static double Luminance(string hex)

@@ -65,7 +65,6 @@ internal static partial class UiSmoke
     /// <summary>Every element below root in the visual tree, depth first; only what is rendered is found.</summary>
     internal static IEnumerable<T> Descendants<T>(DependencyObject root) where T : DependencyObject
     {
-        if (root is not (Visual or System.Windows.Media.Media3D.Visual3D)) yield break;
         for (int index = 0; index < VisualTreeHelper.GetChildrenCount(root); index++)
         {
             var child = VisualTreeHelper.GetChild(root, index);

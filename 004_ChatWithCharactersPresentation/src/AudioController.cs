@@ -14,7 +14,6 @@ public sealed class AudioController(Func<IAudioVoice> createVoice, IAudioGainNor
     private sealed class Bgm(IAudioVoice voice, double gain) { public IAudioVoice Voice { get; } = voice; public double Gain { get; } = gain; public double Level; }
     private static readonly TimeSpan Step = TimeSpan.FromMilliseconds(30);
     private readonly List<Bgm> voices = [];
-    private readonly Dictionary<string, double> gains = new(StringComparer.OrdinalIgnoreCase);
     private readonly SemaphoreSlim gate = new(1, 1);
     private CancellationTokenSource? transition, pendingChime;
     private Bgm? current;
@@ -127,8 +126,7 @@ public sealed class AudioController(Func<IAudioVoice> createVoice, IAudioGainNor
         try
         {
             await voice.OpenAsync(path, token);
-            if (!gains.TryGetValue(path, out var factor)) gains[path] = factor = await gain.GetGainAsync(path, token);
-            bgm = new(voice, factor) { Level = level };
+            bgm = new(voice, await gain.GetGainAsync(path, token)) { Level = level };
         }
         catch { voice.Dispose(); throw; }
         // An ended track advances the queue, unless a mode transition replaced it meanwhile; a fading-out

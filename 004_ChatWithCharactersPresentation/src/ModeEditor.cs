@@ -39,7 +39,7 @@ public sealed class ModeEditor : ObservableObject
         themeId = mode.Theme.BuiltInId; custom = mode.Theme.Palette; presetId = mode.Theme.PresetId;
         preview = ThemeCatalog.Resolve(mode.Theme, themes);
         Fill(mode.Layout);
-        foreach (var path in mode.Bgm.Playlist) PlaylistItems.Add(new(PlaylistItems.Count, path, System.IO.Path.GetFileName(path)));
+        Load(mode.Bgm.Playlist);
         // PlaylistItems is public, so direct changes (Clear) also count as edits.
         PlaylistItems.CollectionChanged += (_, _) => { if (!bulk) { Changed(nameof(Playlist)); Edit(); } };
     }
@@ -148,10 +148,11 @@ public sealed class ModeEditor : ObservableObject
     private void ResetPlaylist(List<string> list, int selection)
     {
         bulk = true;
-        try { PlaylistItems.Clear(); foreach (var path in list) PlaylistItems.Add(new(PlaylistItems.Count, path, System.IO.Path.GetFileName(path))); }
+        try { PlaylistItems.Clear(); Load(list); }
         finally { bulk = false; }
         SelectedPlaylistIndex = selection; Changed(nameof(Playlist)); Edit();
     }
+    private void Load(IEnumerable<string> list) { foreach (var path in list) PlaylistItems.Add(new(PlaylistItems.Count, path, Path.GetFileName(path))); }
 
     /// <summary>Unparsable text counts as a change.</summary>
     public bool HasChanges

@@ -25,10 +25,10 @@ public sealed class ModeSession(AudioController audio, IBrowserBackend browser, 
     /// prompt copy belong to a start or a switch, not to a re-apply. The browser opens again when its settings
     /// changed, or on a start or switch when the owned window is gone.
     /// </summary>
-    public async Task StartAsync(ModeSettings mode, GlobalSettings global, CancellationToken cancellationToken = default)
+    public async Task StartAsync(ModeSettings mode, GlobalSettings global)
     {
         run?.Cancel();
-        var mine = run = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        var mine = run = new CancellationTokenSource();
         var first = this.mode is null;
         var switched = first || this.mode!.Id != mode.Id;
         this.mode = mode;
@@ -41,7 +41,7 @@ public sealed class ModeSession(AudioController audio, IBrowserBackend browser, 
             if (switched && (first ? mode.Prompt.CopyOnStart : mode.Prompt.CopyOnSwitch) && mode.Prompt.Text.Length > 0)
                 await Step(async () => { if (!await prompt.CopyAsync(mode.Prompt.Text, mine.Token)) Notice?.Invoke("プロンプトをクリップボードへコピーできませんでした。他のアプリのコピー処理が終わってから再度お試しください。"); });
         }
-        catch (OperationCanceledException) when (mine.IsCancellationRequested && !cancellationToken.IsCancellationRequested) { }
+        catch (OperationCanceledException) when (mine.IsCancellationRequested) { }
         finally
         {
             // Only the newest start returns the state to Running; an exit in between has cleared run.

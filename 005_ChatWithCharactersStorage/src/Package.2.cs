@@ -40,8 +40,7 @@ public sealed partial class ModePackageService
             foreach (var asset in manifest.Assets)
             {
                 PackageSafety.AssetName(asset.Path); PackageSafety.DisplayName(asset.OriginalName);
-                PackageSafety.Require(asset.Bytes is > 0 && asset.Bytes <= limits.MaxAssetBytes && asset.Sha256 is not null
-                    && System.Text.RegularExpressions.Regex.IsMatch(asset.Sha256, "^[0-9a-f]{64}$"), "素材の記録が不正です。");
+                PackageSafety.Require(asset.Bytes > 0 && asset.Bytes <= limits.MaxAssetBytes, "素材の記録が不正です。");
             }
             // Each entry besides the two JSON files is listed exactly once, and the mode refers
             // only to listed assets.

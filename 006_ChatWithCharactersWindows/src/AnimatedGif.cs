@@ -61,9 +61,6 @@ public sealed class AnimatedGif : IDisposable
     /// </summary>
     public BitmapSource Render(int frameIndex)
     {
-        ObjectDisposedException.ThrowIf(canvas.Length == 0, this);
-        ArgumentOutOfRangeException.ThrowIfNegative(frameIndex);
-        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(frameIndex, Count);
         if (frameIndex <= shown) { Array.Clear(canvas); shown = -1; }
         while (shown < frameIndex) Draw(++shown);
         var bitmap = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, canvas, width * 4);
@@ -100,7 +97,7 @@ public sealed class AnimatedGif : IDisposable
         }
     }
 
-    /// <summary>Drops the decoded frames and canvases; Count becomes 0 and Render throws.</summary>
+    /// <summary>Drops the decoded frames and canvases; Count becomes 0.</summary>
     public void Dispose()
     {
         frames = [];

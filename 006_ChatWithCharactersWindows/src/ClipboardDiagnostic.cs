@@ -58,7 +58,7 @@ public sealed class ClipboardDiagnostic(nint owner) : IClipboardBackend, IDispos
         }
         finally { CloseClipboard(); }
     }
-    private static nint Allocate(byte[] bytes)
+    internal static nint Allocate(byte[] bytes)
     {
         // GMEM_MOVEABLE, which SetClipboardData needs for handles it takes over.
         const uint moveable = 0x0002;

@@ -13,9 +13,6 @@ public sealed class WindowsClipboard : IClipboardBackend
     [DllImport("user32.dll", SetLastError = true)] private static extern bool CloseClipboard();
     [DllImport("user32.dll", SetLastError = true)] private static extern bool EmptyClipboard();
     [DllImport("user32.dll")] private static extern nint SetClipboardData(uint format, nint value);
-    [DllImport("kernel32.dll")] private static extern nint GlobalAlloc(uint flags, nuint count);
-    [DllImport("kernel32.dll")] private static extern nint GlobalLock(nint value);
-    [DllImport("kernel32.dll")] private static extern bool GlobalUnlock(nint value);
     [DllImport("kernel32.dll")] private static extern nint GlobalFree(nint value);
 
     public Task<bool> CopyAsync(string text, CancellationToken cancellationToken)
@@ -23,15 +20,9 @@ public sealed class WindowsClipboard : IClipboardBackend
         cancellationToken.ThrowIfCancellationRequested();
         // CF_UNICODETEXT (13) needs its terminating NUL inside a GMEM_MOVEABLE block, which the system
         // takes over once SetClipboardData succeeds.
-        var bytes = System.Text.Encoding.Unicode.GetBytes(text + "\0");
-        var handle = GlobalAlloc(0x0002, (nuint)bytes.Length);
-        if (handle == 0) throw new OutOfMemoryException();
+        var handle = ClipboardDiagnostic.Allocate(System.Text.Encoding.Unicode.GetBytes(text + "\0"));
         try
         {
-            var pointer = GlobalLock(handle);
-            if (pointer == 0) throw new OutOfMemoryException();
-            try { Marshal.Copy(bytes, 0, pointer, bytes.Length); }
-            finally { GlobalUnlock(handle); }
             // A NULL owner would make EmptyClipboard leave no owner and SetClipboardData fail, so the
             // process's main window owns the text.
             using var process = System.Diagnostics.Process.GetCurrentProcess();

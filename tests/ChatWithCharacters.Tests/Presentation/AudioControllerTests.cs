@@ -7,9 +7,8 @@ public sealed class AudioControllerTests
 {
     readonly Voices voices = new();
     readonly ManualClock clock = new();
-    readonly Gain gain = new();
     readonly AudioController audio;
-    public AudioControllerTests() => audio = new(voices.Create, gain, clock, path => "/root/" + path);
+    public AudioControllerTests() => audio = new(voices.Create, new Gain(), clock, path => "/root/" + path);
     static ModeSettings Mode(params string[] tracks) => new() { Bgm = new() { Playlist = tracks, AutoPlay = true, Volume = .4 }, Chime = new("", false) };
 
     [Fact]
@@ -30,7 +29,6 @@ public sealed class AudioControllerTests
         second.End();
         Assert.Equal(1, audio.Queue.CurrentIndex);
         Assert.Equal("/root/quiet.wav", voices.All[2].Path);
-        Assert.Equal(2, gain.Calls);
         audio.Move(1, 0);
         Assert.Equal(0, audio.Queue.CurrentIndex);
         Assert.Equal("quiet.wav", audio.Queue.Tracks[0]);

@@ -32,8 +32,7 @@ sealed class Voices
 
 sealed class Gain : IAudioGainNormalizer
 {
-    public int Calls;
-    public Task<double> GetGainAsync(string path, CancellationToken token) { Calls++; return Task.FromResult(path.Contains("quiet") ? 2.0 : 1.0); }
+    public Task<double> GetGainAsync(string path, CancellationToken token) => Task.FromResult(path.Contains("quiet") ? 2.0 : 1.0);
 }
 
 /// <summary>Delays pass at once while Auto is set; otherwise they wait for Advance.</summary>
@@ -75,9 +74,8 @@ sealed class FakeBrowser : IBrowserBackend
 {
     public readonly List<BrowserSettings> Opened = [];
     public readonly List<BrowserWindowIdentity> Closed = [];
-    public bool Alive = true;
     public Task<BrowserWindowIdentity> OpenAsync(BrowserSettings settings, CancellationToken token) { Opened.Add(settings); return Task.FromResult(new BrowserWindowIdentity(1, Opened.Count)); }
-    public bool IsOwned(BrowserWindowIdentity window) => Alive && window.WindowHandle == Opened.Count;
+    public bool IsOwned(BrowserWindowIdentity window) => window.WindowHandle == Opened.Count;
     public void CloseOwned(BrowserWindowIdentity window) => Closed.Add(window);
 }
 
