@@ -83,6 +83,9 @@ public partial class MainWindow : Window
             PlaybackReady = ApplyActiveAsync(mode, ViewModel.Applying);
         else if (e.PropertyName == nameof(MainViewModel.SelectedMode) && ViewModel.IsSelecting)
             ApplyTheme(ViewModel.SelectedMode);
+        // New settings may change the running mode's preset colours without changing the mode itself.
+        else if (e.PropertyName == nameof(MainViewModel.Settings) && ViewModel.ActiveMode is { } running)
+            ApplyTheme(running);
     }
 
     /// <summary>Nobody but the diagnostic runs awaits this, so expected failures end as the status message.</summary>

@@ -50,9 +50,9 @@ public sealed class ModeEditor : ObservableObject
     public string Name { get => name; set => Set(ref name, value); }
     public string Description { get => description; set => Set(ref description, value); }
     public string Prompt { get => prompt; set => Set(ref prompt, value); }
-    public string Font { get => font; set => Set(ref font, value); }
-    public string Scale { get => scale; set => Set(ref scale, value); }
-    public string Weight { get => weight; set => Set(ref weight, value); }
+    public string Font { get => font; set { Set(ref font, value); Changed(nameof(PreviewPalette)); } }
+    public string Scale { get => scale; set { Set(ref scale, value); Changed(nameof(PreviewPalette)); } }
+    public string Weight { get => weight; set { Set(ref weight, value); Changed(nameof(PreviewPalette)); } }
     public string MediaPath { get => mediaPath; set => Set(ref mediaPath, value); }
     public string MediaZoom { get => mediaZoom; set => Set(ref mediaZoom, value); }
     public string MediaPanX { get => mediaPanX; set => Set(ref mediaPanX, value); }

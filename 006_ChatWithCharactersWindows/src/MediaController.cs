@@ -217,6 +217,8 @@ public sealed class MediaController : IDisposable
                     if (!settings.VideoMuted) ObserveVideo(RestartVideoSoundAsync(path, mine, id));
                     SetMessage("再生中");
                 }
+                // Each new pass restarts the sound, so a looping video is not silent after the first.
+                if (frame.Loop > VideoLoops && !settings.VideoMuted && !videoSoundUnavailable) ObserveVideo(RestartVideoSoundAsync(path, mine, id));
                 Stopwatch frameBudget = Stopwatch.StartNew();
                 VideoDueMilliseconds = (frame.Position + mine.Delay - mine.PlaybackElapsed).TotalMilliseconds;
                 WriteableBitmap bitmap = (WriteableBitmap)image.Source;

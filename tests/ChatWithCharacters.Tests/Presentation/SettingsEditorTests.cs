@@ -94,6 +94,16 @@ public sealed class SettingsEditorTests : TempRoot
     }
 
     [Fact]
+    public async Task TextSettingsRefreshThePreview()
+    {
+        await using var editor = await Open();
+        var announced = new List<string?>();
+        editor.Selected!.PropertyChanged += (_, e) => announced.Add(e.PropertyName);
+        editor.Selected.Scale = "1.5";
+        Assert.Contains(nameof(ModeEditor.PreviewPalette), announced);
+    }
+
+    [Fact]
     public async Task ExportedDraftImportsAsAPendingModeUntilSaved()
     {
         await using var editor = await Open();
