@@ -6,8 +6,8 @@ namespace ChatWithCharacters.Core;
 
 public sealed record ModeSettings
 {
-    public string Format { get; init; } = "chat-with-characters-mode";
-    public int SchemaVersion { get; init; } = 1;
+    public string Format { get; init; } = SettingsFormat.Mode;
+    public int SchemaVersion { get; init; } = SettingsFormat.Schema;
     /// <summary>
     /// Each new instance gets its own Id; validation rejects Guid.Empty.
     /// </summary>

@@ -33,8 +33,8 @@ public sealed record ThemePresets
     /// <summary>
     /// Format and SchemaVersion default on every new instance, so saved files always carry them.
     /// </summary>
-    public string Format { get; init; } = "chat-with-characters-theme-presets";
-    public int SchemaVersion { get; init; } = 1;
+    public string Format { get; init; } = SettingsFormat.Themes;
+    public int SchemaVersion { get; init; } = SettingsFormat.Schema;
     /// <summary>
     /// Starts empty rather than null, so a file with no Items still gives a usable list.
     /// </summary>

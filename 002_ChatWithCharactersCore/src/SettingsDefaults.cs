@@ -94,7 +94,7 @@ public static class SettingsValidation
     }
     public static void Mode(ModeSettings mode)
     {
-        Require(mode.Format == "chat-with-characters-mode" && mode.SchemaVersion == 1 && mode.Id != Guid.Empty, "モードの形式またはIDが不正です。");
+        Require(mode.Format == SettingsFormat.Mode && mode.SchemaVersion == SettingsFormat.Schema && mode.Id != Guid.Empty, "モードの形式またはIDが不正です。");
         Name(mode.Name); Require(mode.Description is { Length: <= 10000 }, "説明が長すぎます。");
         Require(mode.Media is not null && mode.Chime is not null && mode.Bgm is not null && mode.Browser is not null && mode.Prompt is not null && mode.Text is not null && mode.Theme is not null && mode.Layout is not null, "モードの必須設定がありません。");
         Require(mode.Media.Fit is "contain" or "cover" or "fill", "素材の表示方法が不正です。");
@@ -135,7 +135,7 @@ public static class SettingsValidation
     }
     public static void Themes(ThemePresets themes)
     {
-        Require(themes.Format == "chat-with-characters-theme-presets" && themes.SchemaVersion == 1 && themes.Items is { Count: <= 100 }, "テーマ一覧が不正です。");
+        Require(themes.Format == SettingsFormat.Themes && themes.SchemaVersion == SettingsFormat.Schema && themes.Items is { Count: <= 100 }, "テーマ一覧が不正です。");
         HashSet<Guid> ids = [];
         foreach (var theme in themes.Items)
         {
@@ -145,14 +145,14 @@ public static class SettingsValidation
     }
     public static void Data(SettingsData data)
     {
-        Require(data.Modes is { Count: >= 1 and <= 20 }, "モードは1〜20件必要です。"); HashSet<Guid> ids = [];
+        Require(data.Modes is { Count: >= 1 and <= SettingsFormat.MaxModes }, "モードは1〜20件必要です。"); HashSet<Guid> ids = [];
         foreach (var mode in data.Modes) { Require(mode is not null, "モードがありません。"); Mode(mode); Require(ids.Add(mode.Id), "モードIDが重複しています。"); }
-        var g = data.Global;
-        Require(g is not null && g.Format == "chat-with-characters-settings" && g.SchemaVersion == 1 && g.StartupBehavior is "select" or "default", "全体設定が不正です。");
+        var globalSettings = data.Global;
+        Require(globalSettings is not null && globalSettings.Format == SettingsFormat.Global && globalSettings.SchemaVersion == SettingsFormat.Schema && globalSettings.StartupBehavior is "select" or "default", "全体設定が不正です。");
         // ModeOrder must be a permutation of the mode ids: same count, no repeats, no unknown ids.
-        Require(g.ModeOrder is { Count: var count } && count == ids.Count && g.ModeOrder.Distinct().Count() == ids.Count && g.ModeOrder.All(ids.Contains), "モードの順序が不正です。");
-        Require(ids.Contains(g.DefaultModeId) && ids.Contains(g.LastModeId), "既定または最後のモードIDが不正です。");
-        Range(g.ModeFadeSeconds, 0, 60, "切替時間"); Range(g.ExitFadeSeconds, 0, 60, "終了時間"); Themes(data.Themes);
+        Require(globalSettings.ModeOrder is { Count: var count } && count == ids.Count && globalSettings.ModeOrder.Distinct().Count() == ids.Count && globalSettings.ModeOrder.All(ids.Contains), "モードの順序が不正です。");
+        Require(ids.Contains(globalSettings.DefaultModeId) && ids.Contains(globalSettings.LastModeId), "既定または最後のモードIDが不正です。");
+        Range(globalSettings.ModeFadeSeconds, 0, 60, "切替時間"); Range(globalSettings.ExitFadeSeconds, 0, 60, "終了時間"); Themes(data.Themes);
     }
     /// <summary>
     /// The name is validated first. Control and Windows-reserved characters become '_'. Trailing

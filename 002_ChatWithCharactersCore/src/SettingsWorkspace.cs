@@ -34,27 +34,25 @@ public sealed class SettingsWorkspace
     }
     public ModeSettings Add(string name, string prompt = "")
     {
-        // Same limit as SettingsFormat.MaxModes, written as a literal here and in Duplicate and
-        // AddImported.
-        if (Current.Modes.Count >= 20) throw new SettingsValidationException("モードは最大20件です。");
-        var m = new ModeSettings { Name = name, Prompt = new(prompt, true, true), Bgm = new() { AutoPlay = true } };
+        if (Current.Modes.Count >= SettingsFormat.MaxModes) throw new SettingsValidationException("モードは最大20件です。");
+        var mode = new ModeSettings { Name = name, Prompt = new(prompt, true, true), Bgm = new() { AutoPlay = true } };
         // The new id is appended to ModeOrder in the same replacement, so Modes and ModeOrder
         // never hold different ids between steps.
-        Replace(Current with { Modes = [.. Current.Modes, m], Global = Current.Global with { ModeOrder = [.. Current.Global.ModeOrder, m.Id] } }); return m;
+        Replace(Current with { Modes = [.. Current.Modes, mode], Global = Current.Global with { ModeOrder = [.. Current.Global.ModeOrder, mode.Id] } }); return mode;
     }
     public ModeSettings Duplicate(Guid id, string name)
     {
-        if (Current.Modes.Count >= 20) throw new SettingsValidationException("モードは最大20件です。");
+        if (Current.Modes.Count >= SettingsFormat.MaxModes) throw new SettingsValidationException("モードは最大20件です。");
         // Copies the source and gives it a new Guid so the duplicate cannot collide with the
         // original's id; Single throws if id is absent.
-        var m = Current.Modes.Single(m => m.Id == id).Copy() with { Id = Guid.NewGuid(), Name = name };
-        Replace(Current with { Modes = [.. Current.Modes, m], Global = Current.Global with { ModeOrder = [.. Current.Global.ModeOrder, m.Id] } }); return m;
+        var duplicate = Current.Modes.Single(m => m.Id == id).Copy() with { Id = Guid.NewGuid(), Name = name };
+        Replace(Current with { Modes = [.. Current.Modes, duplicate], Global = Current.Global with { ModeOrder = [.. Current.Global.ModeOrder, duplicate.Id] } }); return duplicate;
     }
     public void Rename(Guid id, string name)
         => UpdateMode(Current.Modes.Single(m => m.Id == id) with { Name = name });
     public void AddImported(ModeSettings mode)
     {
-        if (Current.Modes.Count >= 20) throw new SettingsValidationException("モードは最大20件です。");
+        if (Current.Modes.Count >= SettingsFormat.MaxModes) throw new SettingsValidationException("モードは最大20件です。");
         // The imported mode keeps its own Id; whether it clashes with an existing one is left to
         // SettingsValidation.Data.
         Replace(Current with { Modes = [.. Current.Modes, mode.Copy()], Global = Current.Global with { ModeOrder = [.. Current.Global.ModeOrder, mode.Id] } });
@@ -81,10 +79,10 @@ public static class ThemeCatalog
     static readonly IReadOnlyDictionary<string, ColorPalette> Palettes = Create();
     static IReadOnlyDictionary<string, ColorPalette> Create()
     {
-        var d = new Dictionary<string, ColorPalette>(StringComparer.Ordinal);
-        // Each entry builds a night and a light palette; the light one reuses the selection triple
-        // (light accent, active, panel end) over fixed light base colours.
-        foreach (var (name, panelStart, panelEnd, text, secondary, accent, active, selection) in new[] {
+        var palettes = new Dictionary<string, ColorPalette>(StringComparer.Ordinal);
+        // Each entry builds a night and a light palette; the light one takes its own triple
+        // (accent, active, panel end) over fixed light base colours.
+        foreach (var (name, panelStart, panelEnd, text, secondary, accent, active, light) in new[] {
             ("blue", "#11161B", "#19212A", "#E8EEF5", "#A9B8C8", "#83A9C7", "#202B36", ("#86B1DC", "#CED7DC", "#D2E1F0")),
             ("orange", "#191510", "#242019", "#F2EDE5", "#C6B7A2", "#C5A17D", "#30271E", ("#DCAA86", "#DCCFC2", "#EEDBC8")),
             ("pink", "#191216", "#241920", "#F2E8EE", "#C6A9B8", "#C18AA5", "#30212A", ("#DC86B1", "#DCD0D7", "#ECD4E0")),
@@ -93,15 +91,15 @@ public static class ThemeCatalog
             ("purple", "#15121A", "#201A28", "#EFEAF4", "#B7ABC7", "#A68CC4", "#292131", ("#A686DC", "#D5CEDC", "#E0D6EC")),
             ("teal", "#111817", "#182221", "#E8F1EF", "#A9BFBB", "#82B9B2", "#202E2C", ("#86DCD1", "#CCDCDA", "#CAE3DE")),
             ("gold", "#191711", "#242117", "#F1EFE6", "#C3B99E", "#C3B182", "#302C20", ("#DCCB86", "#DCD8C8", "#E5DCBC"))})
-        { d["night-" + name] = new(panelStart, panelEnd, text, secondary, accent, active, text); d["light-" + name] = new("#F8F9FB", selection.Item3, "#101216", "#475569", selection.Item1, selection.Item2, "#101216"); }
-        return d;
+        { palettes["night-" + name] = new(panelStart, panelEnd, text, secondary, accent, active, text); palettes["light-" + name] = new("#F8F9FB", light.Item3, "#101216", "#475569", light.Item1, light.Item2, "#101216"); }
+        return palettes;
     }
     public static ColorPalette Resolve(ThemeSettings theme, ThemePresets presets)
     {
         // Lookup order is inline palette, then saved preset, then built-in id; the first one
         // present wins, even if a later one would also resolve.
         if (theme.Palette is not null) { SettingsValidation.Palette(theme.Palette); return theme.Palette; }
-        if (theme.PresetId is { } id) { var p = presets.Items.SingleOrDefault(p => p.Id == id) ?? throw new SettingsValidationException("参照するテーマプリセットがありません。"); SettingsValidation.Palette(p.Palette); return p.Palette; }
+        if (theme.PresetId is { } id) { var preset = presets.Items.SingleOrDefault(p => p.Id == id) ?? throw new SettingsValidationException("参照するテーマプリセットがありません。"); SettingsValidation.Palette(preset.Palette); return preset.Palette; }
         return Palettes.TryGetValue(theme.BuiltInId, out var builtIn) ? builtIn : throw new SettingsValidationException("内蔵テーマがありません。");
     }
 }
