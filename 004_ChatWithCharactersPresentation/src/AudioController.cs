@@ -8,7 +8,7 @@ namespace ChatWithCharacters.Presentation;
 /// or stop supersedes an older one, which then ends quietly. At most two BGM voices are open: the current
 /// one and the one fading out.
 /// </summary>
-public sealed class AudioController(Func<IAudioVoice> createVoice, IAudioGainNormalizer gain, IPlaybackClock clock, Func<string, string> resolve)
+public sealed class AudioController(Func<IAudioVoice> createVoice, IAudioGainNormalizer normalizer, IPlaybackClock clock, Func<string, string> resolve)
 {
     /// <summary>Level is the fade factor 0..1; the voice volume is Level × Volume × the track's loudness gain.</summary>
     private sealed class Bgm(IAudioVoice voice, double gain) { public IAudioVoice Voice { get; } = voice; public double Gain { get; } = gain; public double Level; }
@@ -126,7 +126,7 @@ public sealed class AudioController(Func<IAudioVoice> createVoice, IAudioGainNor
         try
         {
             await voice.OpenAsync(path, token);
-            bgm = new(voice, await gain.GetGainAsync(path, token)) { Level = level };
+            bgm = new(voice, await normalizer.GetGainAsync(path, token)) { Level = level };
         }
         catch { voice.Dispose(); throw; }
         // An ended track advances the queue, unless a mode transition replaced it meanwhile; a fading-out

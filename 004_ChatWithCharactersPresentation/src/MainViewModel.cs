@@ -16,7 +16,7 @@ public sealed class MainViewModel : ObservableObject
     private ModeSettings selected;
     private ModeSettings? active;
     private string message = "";
-    private Task persist = Task.CompletedTask;
+    private Task pendingSave = Task.CompletedTask;
 
     /// <summary>The selector starts on the default mode when StartupBehavior is "default", else on the last one.</summary>
     public MainViewModel(PortablePaths paths, SettingsSnapshot settings)
@@ -92,7 +92,7 @@ public sealed class MainViewModel : ObservableObject
     /// <summary>Waits for pending saves, then fades out with Global.ExitFadeSeconds.</summary>
     public async Task ExitAsync()
     {
-        await persist;
+        await pendingSave;
         if (session is not null) await session.ExitAsync(Settings.Data.Global.ExitFadeSeconds);
     }
 
@@ -110,7 +110,7 @@ public sealed class MainViewModel : ObservableObject
     /// Saves one change on top of the latest settings on disk. Saves run one after another; a read-only
     /// snapshot is never written.
     /// </summary>
-    private Task Persist(Func<SettingsData, SettingsData> change) => Settings.ReadOnly ? Task.CompletedTask : persist = PersistAsync(persist, change);
+    private Task Persist(Func<SettingsData, SettingsData> change) => Settings.ReadOnly ? Task.CompletedTask : pendingSave = PersistAsync(pendingSave, change);
     private async Task PersistAsync(Task previous, Func<SettingsData, SettingsData> change)
     {
         await previous;

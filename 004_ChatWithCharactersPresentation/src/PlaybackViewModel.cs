@@ -62,6 +62,6 @@ public sealed class PlaybackViewModel : ObservableObject, IDisposable
         // is empty.
         SelectedIndex = to;
     }
-    private string Name(int index, string empty) => index >= 0 && index < controller.Queue.Tracks.Count ? Path.GetFileName(controller.Queue.Tracks[index]) : empty;
+    private string Name(int index, string fallback) => index >= 0 && index < controller.Queue.Tracks.Count ? Path.GetFileName(controller.Queue.Tracks[index]) : fallback;
     public void Dispose() => controller.Changed -= Refresh;
 }

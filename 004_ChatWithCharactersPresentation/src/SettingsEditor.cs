@@ -20,13 +20,13 @@ public sealed class SettingsEditor : ObservableObject, IAsyncDisposable
     public bool IsBusy => busy;
     public int PendingImportCount => session.PendingImportCount;
     public bool CanEdit => !busy && !session.Baseline.ReadOnly;
-    public bool CanAdd => CanEdit && Modes.Count < 20;
+    public bool CanAdd => CanEdit && Modes.Count < SettingsFormat.MaxModes;
     public bool CanRemove => CanEdit && Modes.Count > 1;
     /// <summary>
-    /// Fade text is compared against the baseline formatted by N, so typing "1.50" where the
+    /// Fade text is compared against the baseline formatted by Format, so typing "1.50" where the
     /// baseline is 1.5 counts as a change.
     /// </summary>
-    public bool HasChanges => session.Workspace.HasChanges || Modes.Any(mode => mode.HasChanges) || Startup != session.Baseline.Data.Global.StartupBehavior || DefaultModeId != session.Baseline.Data.Global.DefaultModeId || ModeFade != N(session.Baseline.Data.Global.ModeFadeSeconds) || ExitFade != N(session.Baseline.Data.Global.ExitFadeSeconds);
+    public bool HasChanges => session.Workspace.HasChanges || Modes.Any(mode => mode.HasChanges) || Startup != session.Baseline.Data.Global.StartupBehavior || DefaultModeId != session.Baseline.Data.Global.DefaultModeId || ModeFade != Format(session.Baseline.Data.Global.ModeFadeSeconds) || ExitFade != Format(session.Baseline.Data.Global.ExitFadeSeconds);
     public string StateLabel => busy ? "処理中です。編集は停止しています。" : session.Baseline.ReadOnly ? "未対応の全体設定のため読取り専用です。" : !HasChanges ? "保存済みです。" : $"未保存の変更があります。仮インポート{session.PendingImportCount}件。上部の保存で確定します。";
     public string Message { get => message; private set { message = value; Changed(); } }
     public string Startup { get => startup; set { startup = value; Changed(); NotifyState(); } }
@@ -50,7 +50,7 @@ public sealed class SettingsEditor : ObservableObject, IAsyncDisposable
     /// Invariant format with up to eight decimals and no trailing zeros: 2 gives "2" and 0.5 gives
     /// "0.5".
     /// </summary>
-    private static string N(double value) => value.ToString("0.########", System.Globalization.CultureInfo.InvariantCulture);
+    private static string Format(double value) => value.ToString("0.########", System.Globalization.CultureInfo.InvariantCulture);
     /// <summary>
     /// The current culture is tried before the invariant culture. NaN and infinities are rejected
     /// like unparsable text.
@@ -62,27 +62,27 @@ public sealed class SettingsEditor : ObservableObject, IAsyncDisposable
     }
     private void Rebuild()
     {
-        var value = session.Workspace.Current;
+        var data = session.Workspace.Current;
         // Editors are recreated, so selection is restored by id, falling back to LastModeId and
         // then to the first mode.
-        var selectedId = Selected?.Id ?? value.Global.LastModeId;
+        var selectedId = Selected?.Id ?? data.Global.LastModeId;
         // Scroll offsets are carried over by mode id to the new editors.
         var offsets = Modes.ToDictionary(mode => mode.Id, mode => mode.ScrollOffsets);
         // Old editors are detached so later edits in them no longer reach the workspace.
         foreach (var old in Modes) old.Edited -= OnEdited;
         Modes.Clear();
-        foreach (var id in value.Global.ModeOrder)
+        foreach (var id in data.Global.ModeOrder)
         {
             // Single throws if an id in ModeOrder has no mode or more than one.
-            var mode = value.Modes.Single(m => m.Id == id);
-            ModeEditor editor = new(mode, value.Themes, paths);
-            if (offsets.TryGetValue(id, out var offset)) foreach (var entry in offset) editor.ScrollOffsets[entry.Key] = entry.Value;
+            var mode = data.Modes.Single(m => m.Id == id);
+            ModeEditor editor = new(mode, data.Themes, paths);
+            if (offsets.TryGetValue(id, out var savedOffsets)) foreach (var entry in savedOffsets) editor.ScrollOffsets[entry.Key] = entry.Value;
             editor.Edited += OnEdited;
             Modes.Add(editor);
         }
         // Modes[0] requires ModeOrder to hold at least one id.
         Selected = Modes.FirstOrDefault(m => m.Id == selectedId) ?? Modes[0];
-        Startup = value.Global.StartupBehavior; DefaultModeId = value.Global.DefaultModeId; ModeFade = N(value.Global.ModeFadeSeconds); ExitFade = N(value.Global.ExitFadeSeconds);
+        Startup = data.Global.StartupBehavior; DefaultModeId = data.Global.DefaultModeId; ModeFade = Format(data.Global.ModeFadeSeconds); ExitFade = Format(data.Global.ExitFadeSeconds);
         Changed(nameof(Presets)); NotifyState();
     }
 
@@ -94,10 +94,10 @@ public sealed class SettingsEditor : ObservableObject, IAsyncDisposable
         NotifyState();
     }
 
-    private void Editable() { if (!CanEdit) throw new InvalidOperationException("処理中または読取り専用のため編集できません。"); }
+    private void EnsureEditable() { if (!CanEdit) throw new InvalidOperationException("処理中または読取り専用のため編集できません。"); }
     public ModeEditor Add()
     {
-        Editable();
+        EnsureEditable();
         var mode = session.Workspace.Add("新しいモード", PromptTemplates.Default);
         AddEditor(mode);
         NotifyState(); return Selected!;
@@ -106,7 +106,7 @@ public sealed class SettingsEditor : ObservableObject, IAsyncDisposable
     private void AddEditor(ModeSettings mode) { ModeEditor editor = new(mode, session.Workspace.Current.Themes, paths); editor.Edited += OnEdited; Modes.Add(editor); Selected = editor; }
     public ModeEditor Duplicate()
     {
-        Editable(); var current = Selected ?? throw new InvalidOperationException("モードを選択してください。");
+        EnsureEditable(); var current = Selected ?? throw new InvalidOperationException("モードを選択してください。");
         // Pending edits are pushed first so the copy includes them.
         session.Workspace.UpdateMode(current.ToMode());
         // The name is cut to 77 characters before " 複製" is appended; a 100-character name becomes
@@ -116,7 +116,7 @@ public sealed class SettingsEditor : ObservableObject, IAsyncDisposable
     }
     public void Delete()
     {
-        Editable(); var current = Selected ?? throw new InvalidOperationException("モードを選択してください。");
+        EnsureEditable(); var current = Selected ?? throw new InvalidOperationException("モードを選択してください。");
         session.Workspace.Delete(current.Id);
         var position = Modes.IndexOf(current); current.Edited -= OnEdited; Modes.Remove(current);
         // Selection stays at the same position or moves to the new last item; deleting index 3 of
@@ -128,7 +128,7 @@ public sealed class SettingsEditor : ObservableObject, IAsyncDisposable
     }
     public void Reorder(Guid from, Guid to)
     {
-        Editable();
+        EnsureEditable();
         var source = Modes.Single(mode => mode.Id == from); var target = Modes.Single(mode => mode.Id == to);
         // The source takes the target's index, so a move downward lands after the target.
         Modes.Move(Modes.IndexOf(source), Modes.IndexOf(target));
@@ -163,7 +163,7 @@ public sealed class SettingsEditor : ObservableObject, IAsyncDisposable
     public async Task<SettingsSnapshot> SaveAsync(SettingsSnapshot? confirmation = null, CancellationToken cancellationToken = default)
     {
         // Flush runs before busy is set, so invalid input throws without entering the busy state.
-        Editable(); Flush();
+        EnsureEditable(); Flush();
         return await Run(async () =>
         {
             var result = await repository.SaveAsync(session, null, confirmation, cancellationToken);
@@ -187,7 +187,7 @@ public sealed class SettingsEditor : ObservableObject, IAsyncDisposable
     public async Task ImportAsync(string file, WorkArea area, CancellationToken cancellationToken = default)
     {
         // Any exception Fit raises for this area surfaces before the package is read.
-        Editable(); _ = LayoutPolicy.Fit(new LayoutSettings(80, 80, 1280, 800, false, .35, 120), area);
+        EnsureEditable(); _ = LayoutPolicy.Fit(new LayoutSettings(), area);
         await Run(async () =>
         {
             var mode = await packages.ImportAsync(session, file, cancellationToken);
@@ -209,7 +209,7 @@ public sealed class SettingsEditor : ObservableObject, IAsyncDisposable
 
     public void SavePreset(string name, bool overwrite)
     {
-        Editable(); SettingsValidation.Name(name); var mode = Selected ?? throw new InvalidOperationException("モードを選択してください。");
+        EnsureEditable(); SettingsValidation.Name(name); var mode = Selected ?? throw new InvalidOperationException("モードを選択してください。");
         var palette = mode.ReadPalette();
         var list = Presets.ToList();
         // Names match case-insensitively. Overwriting keeps the existing Id, and the 100 limit
@@ -224,7 +224,7 @@ public sealed class SettingsEditor : ObservableObject, IAsyncDisposable
     }
     public void DeletePreset(Guid id)
     {
-        Editable();
+        EnsureEditable();
         session.Workspace.Replace(Data with { Themes = Data.Themes with { Items = Presets.Where(item => item.Id != id).ToArray() } });
         // Modes that used the removed preset fall back to a custom palette.
         foreach (var mode in Modes.Where(editor => editor.ReferencedPresetId == id)) mode.MakeCustom();
@@ -232,7 +232,7 @@ public sealed class SettingsEditor : ObservableObject, IAsyncDisposable
     }
     public void CopyLayout(IEnumerable<Guid> targets)
     {
-        Editable(); var layout = Selected?.ReadLayout() ?? throw new InvalidOperationException("モードを選択してください。");
+        EnsureEditable(); var layout = Selected?.ReadLayout() ?? throw new InvalidOperationException("モードを選択してください。");
         foreach (var mode in Modes.Where(mode => targets.Contains(mode.Id))) mode.SetLayout(layout);
     }
 
