@@ -10,14 +10,14 @@ public static class AssetPaths
     {
         if (!Path.IsPathFullyQualified(absolute)) { throw new ArgumentException("絶対パスが必要です。"); }
         var full = Path.GetFullPath(absolute);
-        var inside = Path.GetRelativePath(paths.Root, full);
+        var relative = Path.GetRelativePath(paths.Root, full);
         // Another drive yields a rooted result, and paths outside the root begin with a ".."
         // segment; a folder named "..x" still counts as inside.
-        if (!Path.IsPathRooted(inside) && inside != ".." && !inside.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+        if (!Path.IsPathRooted(relative) && relative != ".." && !relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal))
         {
             // Forward slashes keep stored values independent of the OS separator and match the
             // pattern in MaterialIndex.DisplayName.
-            return Path.GetRelativePath(paths.Root, new StorageGuard(paths).PathInside(inside)).Replace('\\', '/');
+            return Path.GetRelativePath(paths.Root, new StorageGuard(paths).PathInside(relative)).Replace('\\', '/');
         }
         SettingsValidation.AssetPath(full);
         return full;

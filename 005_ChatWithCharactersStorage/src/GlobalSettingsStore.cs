@@ -114,7 +114,7 @@ public sealed class SettingsSession : IAsyncDisposable
             {
                 // A timeout throws before anything is discarded, leaving imports and workspace
                 // intact. DisposeAsync can therefore throw too.
-                await using var cross = await SettingsLock.AcquireAsync(Paths, TimeSpan.FromSeconds(5), cancellationToken);
+                await using var mutation = await SettingsLock.AcquireAsync(Paths, TimeSpan.FromSeconds(5), cancellationToken);
                 foreach (var import in Imports) import.DiscardLocked();
             }
             Imports.Clear();
@@ -203,13 +203,13 @@ internal static class SettingsMerge
     {
         if (JsonNode.DeepEquals(original, local)) return remote?.DeepClone();
         if (JsonNode.DeepEquals(original, remote) || JsonNode.DeepEquals(local, remote)) return local?.DeepClone();
-        if (original is JsonObject a && local is JsonObject b && remote is JsonObject c)
+        if (original is JsonObject originalObject && local is JsonObject localObject && remote is JsonObject remoteObject)
         {
             var result = new JsonObject();
-            foreach (var key in a.Select(pair => pair.Key).Concat(b.Select(pair => pair.Key))
-                .Concat(c.Select(pair => pair.Key)).Distinct(StringComparer.Ordinal))
+            foreach (var key in originalObject.Select(pair => pair.Key).Concat(localObject.Select(pair => pair.Key))
+                .Concat(remoteObject.Select(pair => pair.Key)).Distinct(StringComparer.Ordinal))
             {
-                var merged = MergeNode(a[key], b[key], c[key], path + "/" + key, conflicts, overwrite);
+                var merged = MergeNode(originalObject[key], localObject[key], remoteObject[key], path + "/" + key, conflicts, overwrite);
                 // A null result drops the key, so a deletion on the chosen side stays deleted. An
                 // explicit JSON null also reads as null here and is dropped.
                 if (merged is not null) result[key] = merged;
@@ -217,8 +217,7 @@ internal static class SettingsMerge
             return result;
         }
         conflicts.Add(path.TrimStart('/'));
-        var selected = overwrite ? local : remote;
-        return selected?.DeepClone();
+        return (overwrite ? local : remote)?.DeepClone();
     }
 }
 
@@ -243,9 +242,9 @@ public static class SettingsJson
         // The version must be exactly 1. Decoding happens only after this check, and unmapped
         // members are disallowed then.
         if (root.ValueKind != JsonValueKind.Object ||
-            !root.TryGetProperty("format", out var actual) || actual.ValueKind != JsonValueKind.String || actual.GetString() != format ||
+            !root.TryGetProperty("format", out var actualFormat) || actualFormat.ValueKind != JsonValueKind.String || actualFormat.GetString() != format ||
             !root.TryGetProperty("schemaVersion", out var version) || version.ValueKind != JsonValueKind.Number ||
-            !version.TryGetInt32(out var actualVersion) || actualVersion != 1)
+            !version.TryGetInt32(out var actualVersion) || actualVersion != SettingsFormat.Schema)
         {
             throw new UnsupportedSettingsException("旧形式・未対応の形式／schemaVersionです。元のファイルを保持します。");
         }

@@ -253,20 +253,20 @@ internal static class PackageSafety
             Require(directoryEnd >= 76, "ZIP64記録がありません。");
             var locator = ReadAt(stream, directoryEnd - 20, 20);
             Require(U32(locator) == 0x07064b50 && U32(locator[4..]) == 0 && U32(locator[16..]) == 1, "ZIP64の分割記録が不正です。");
-            var z64 = U64(locator[8..]);
+            var zip64Offset = U64(locator[8..]);
             // The ZIP64 record is 56 bytes and the locator 20, so the record must start at least
             // 76 bytes before the end record.
-            Require(z64 <= (ulong)(directoryEnd - 76), "ZIP64記録の位置が不正です。");
-            var z = ReadAt(stream, (long)z64, 56);
-            Require(U32(z) == 0x06064b50 && U64(z[4..]) >= 44 && U32(z[16..]) == 0 && U32(z[20..]) == 0
-                && U64(z[24..]) == U64(z[32..]), "ZIP64記録が不正です。");
+            Require(zip64Offset <= (ulong)(directoryEnd - 76), "ZIP64記録の位置が不正です。");
+            var zip64Record = ReadAt(stream, (long)zip64Offset, 56);
+            Require(U32(zip64Record) == 0x06064b50 && U64(zip64Record[4..]) >= 44 && U32(zip64Record[16..]) == 0 && U32(zip64Record[20..]) == 0
+                && U64(zip64Record[24..]) == U64(zip64Record[32..]), "ZIP64記録が不正です。");
             // The ZIP64 size field excludes its own 12-byte lead, so it must span exactly up to
             // the locator.
-            Require(U64(z[4..]) == (ulong)(directoryEnd - 20 - (long)z64 - 12), "ZIP64記録の長さが不正です。");
-            entries = U64(z[32..]);
-            directorySize = U64(z[40..]);
-            directoryOffset = U64(z[48..]);
-            directoryEnd = (long)z64;
+            Require(U64(zip64Record[4..]) == (ulong)(directoryEnd - 20 - (long)zip64Offset - 12), "ZIP64記録の長さが不正です。");
+            entries = U64(zip64Record[32..]);
+            directorySize = U64(zip64Record[40..]);
+            directoryOffset = U64(zip64Record[48..]);
+            directoryEnd = (long)zip64Offset;
         }
         // At least two entries are required, and the directory must lie wholly before its end
         // record and stay within 16 MiB.

@@ -38,7 +38,7 @@ public sealed partial class ModePackageService
   try
   {
    CheckSession(session);PackageSafety.Require(!session.Baseline.ReadOnly,"読取り専用の設定へモードを追加できません。");
-   PackageSafety.Require(session.Workspace.Current.Modes.Count<20,"モードは最大20件です。");
+   PackageSafety.Require(session.Workspace.Current.Modes.Count<SettingsFormat.MaxModes,"モードは最大20件です。");
    pending=await Task.Run(()=>Read(zipPath,cancellationToken),cancellationToken);
    // Once the session has taken the import, clearing pending stops the finally block from
    // discarding a work area the session now owns.
@@ -55,15 +55,15 @@ public sealed partial class ModePackageService
   ProtectDefinitions(destination);PackageSafety.Require(Directory.Exists(Path.GetDirectoryName(destination)),"書出し先フォルダがありません。");
   if(File.Exists(destination)&&!overwrite)throw new IOException("同名のZIPがあります。上書きには明示確認が必要です。");
   // Playlist entries must be non-empty; an empty media or chime path means none and stays empty.
-  PackageSafety.Require(source.Bgm.Playlist.All(p=>p.Length>0),"空のBGM素材参照があります。");var referenceMap=References(source).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-  var resolved=referenceMap.ToDictionary(path=>path,session.ResolveMaterial,StringComparer.OrdinalIgnoreCase);
+  PackageSafety.Require(source.Bgm.Playlist.All(p=>p.Length>0),"空のBGM素材参照があります。");var references=References(source).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+  var resolved=references.ToDictionary(path=>path,session.ResolveMaterial,StringComparer.OrdinalIgnoreCase);
   var missing=resolved.Where(pair=>!File.Exists(pair.Value)).Select(pair=>pair.Key).ToArray();if(missing.Length>0)throw new MissingPackageAssetsException(missing);
-  var names=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);var mapped=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
+  var archivePaths=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);var mapped=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
   // Entries are keyed by resolved full path, so several references to one file share a single
   // archive entry; mapped still has one row per reference.
-  foreach(var (reference,full) in resolved){PackageSafety.NoLinks(full);if(!names.TryGetValue(full,out var archivePath)){var extension=Path.GetExtension(full).ToLowerInvariant();PackageSafety.Require(PackageSafety.Extensions.Contains(extension),"未対応の素材拡張子です。実行形式は書き出せません。");archivePath="assets/"+Guid.NewGuid().ToString("N")+extension;names.Add(full,archivePath);}mapped.Add(reference,archivePath);}
+  foreach(var (reference,full) in resolved){PackageSafety.NoLinks(full);if(!archivePaths.TryGetValue(full,out var archivePath)){var extension=Path.GetExtension(full).ToLowerInvariant();PackageSafety.Require(PackageSafety.Extensions.Contains(extension),"未対応の素材拡張子です。実行形式は書き出せません。");archivePath="assets/"+Guid.NewGuid().ToString("N")+extension;archivePaths.Add(full,archivePath);}mapped.Add(reference,archivePath);}
   // The two extra entries are mode.cwc-mode.json and package.json.
-  PackageSafety.Require(names.Count+2<=limits.MaxEntries,"ZIPのファイル数が上限を超えています。");
+  PackageSafety.Require(archivePaths.Count+2<=limits.MaxEntries,"ZIPのファイル数が上限を超えています。");
   // The exported mode gets a fixed placeholder id, which import replaces with a new one, and
   // carries its resolved palette with no preset id, so it does not depend on the exporter's theme
   // presets.
@@ -78,14 +78,14 @@ public sealed partial class ModePackageService
   using(var fileStream=files.CreateNew(temporary))
   {created=true;
    using(var archive=new ZipArchive(fileStream,ZipArchiveMode.Create,true)){WriteJson(archive,"mode.cwc-mode.json",modeJson);
-    foreach(var(full,name) in names)
+    foreach(var(full,name) in archivePaths)
     {cancellationToken.ThrowIfCancellationRequested();PackageSafety.NoLinks(full);using var input=files.OpenRead(full);PackageSafety.Require(input.Length<=limits.MaxAssetBytes,"素材が単体サイズ上限を超えています。");using var output=NewEntry(archive,name).Open();
      // The budget check compares against the remaining allowance instead of adding first, so total
      // + count cannot overflow; a false return stops the copy once the archive total would pass
      // MaxTotalBytes.
      var result=PackageSafety.Copy(input,output,limits.MaxAssetBytes,count=>{if(count>limits.MaxTotalBytes-total)return false;total+=count;return true;},cancellationToken,observer,true);
      // When references share a file, the display name comes from the first of them.
-     PackageSafety.Require(result.Bytes>0,"空の素材ファイルは書き出せません。");var mapping=resolved.First(pair=>pair.Value.Equals(full,StringComparison.OrdinalIgnoreCase));var reference=mapping.Key;assets.Add(new(name,session.MaterialDisplayName(reference),result.Bytes,result.Sha256));observer.Checkpoint("ExportAsset");}
+     PackageSafety.Require(result.Bytes>0,"空の素材ファイルは書き出せません。");var reference=resolved.First(pair=>pair.Value.Equals(full,StringComparison.OrdinalIgnoreCase)).Key;assets.Add(new(name,session.MaterialDisplayName(reference),result.Bytes,result.Sha256));observer.Checkpoint("ExportAsset");}
     var manifestBytes=SettingsJson.Encode(new ModePackageManifest{ModeBytes=modeJson.Length,ModeSha256=FileHashes.Of(modeJson),Assets=assets});
     PackageSafety.Require(manifestBytes.Length<=limits.MaxJsonBytes&&total+manifestBytes.Length<=limits.MaxTotalBytes,"ZIPのJSONまたは全体サイズが上限を超えています。");
     WriteJson(archive,"package.json",manifestBytes);
@@ -113,11 +113,11 @@ public sealed partial class ModePackageService
  }
  private PendingModeImport Read(string zipPath,CancellationToken cancellationToken)
  {
-  PackageSafety.NoLinks(zipPath);var operation=Guid.NewGuid();var mode=Guid.NewGuid();var area=OwnedWorkArea.Create(paths,operation,mode);
+  PackageSafety.NoLinks(zipPath);var instanceId=Guid.NewGuid();var modeId=Guid.NewGuid();var area=OwnedWorkArea.Create(paths,instanceId,modeId);
   try
   {
-   var(modeSettings,manifest)=ValidateArchive(zipPath,area,cancellationToken);new PhysicalStorageFiles().WriteAtomic(new StorageGuard(paths).PathInside(area.RelativeDirectory+"/payload/asset-index.json"),SettingsJson.Encode(new MaterialIndex("chat-with-characters-material-index",1,mode,manifest.Assets)));
-   var physical=modeSettings with{Id=mode,Media=modeSettings.Media with{Path=MapReference(modeSettings.Media.Path)},Chime=modeSettings.Chime with{Path=MapReference(modeSettings.Chime.Path)},
+   var(modeSettings,manifest)=ValidateArchive(zipPath,area,cancellationToken);new PhysicalStorageFiles().WriteAtomic(new StorageGuard(paths).PathInside(area.RelativeDirectory+"/payload/"+MaterialIndex.FileName),SettingsJson.Encode(new MaterialIndex(MaterialIndex.Identifier,SettingsFormat.Schema,modeId,manifest.Assets)));
+   var physical=modeSettings with{Id=modeId,Media=modeSettings.Media with{Path=MapReference(modeSettings.Media.Path)},Chime=modeSettings.Chime with{Path=MapReference(modeSettings.Chime.Path)},
     Bgm=modeSettings.Bgm with{Playlist=modeSettings.Bgm.Playlist.Select(MapReference).ToArray()}};SettingsValidation.Mode(physical);
    return new PendingModeImport(paths,area,physical,manifest.Assets);
   }catch{var lockLease=SettingsLock.AcquireAsync(paths,TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();try{area.Discard();}finally{lockLease.DisposeAsync().AsTask().GetAwaiter().GetResult();}throw;}

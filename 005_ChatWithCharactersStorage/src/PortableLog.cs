@@ -96,7 +96,7 @@ public sealed class PortableLog : IDisposable
     /// </summary>
     private static bool IsOwned(FileStream stream, string file)
     {
-        var buffer = new byte[Math.Min(4096, (int)Math.Min(stream.Length, 4096))];
+        var buffer = new byte[(int)Math.Min(stream.Length, 4096)];
         stream.ReadExactly(buffer);
         var end = Array.IndexOf(buffer, (byte)'\n');
         if (end < 0) return false;
@@ -108,8 +108,8 @@ public sealed class PortableLog : IDisposable
                 && format.GetString() == "chat-with-characters-log"
                 && document.RootElement.TryGetProperty("instance", out var owner)
                 && owner.ValueKind == JsonValueKind.String
-                && owner.TryGetGuid(out var value)
-                && Path.GetFileName(file).Substring(9, 32) == value.ToString("N");
+                && owner.TryGetGuid(out var instance)
+                && Path.GetFileName(file).Substring(9, 32) == instance.ToString("N");
         }
         catch (JsonException) { return false; }
     }

@@ -189,8 +189,8 @@ public sealed class SaveTransaction
         if (beforeMove && (!Directory.Exists(source) || Directory.Exists(destination))) throw new IOException("素材の展開先は新規である必要があります。");
         // The owner record is read from whichever directory holds the payload now, so the same
         // check works before and after the move.
-        var owning = Directory.Exists(source) ? asset.Source : asset.Destination;
-        var ownerBytes = files.Read(guard.PathInside(owning + "/.material-owner.json")); var owner = SettingsJson.Decode<WorkOwner>(ownerBytes);
+        var ownerDirectory = Directory.Exists(source) ? asset.Source : asset.Destination;
+        var ownerBytes = files.Read(guard.PathInside(ownerDirectory + "/.material-owner.json")); var owner = SettingsJson.Decode<WorkOwner>(ownerBytes);
         if (owner.Format != "chat-with-characters-material" || asset.Source != $".work/imports/{owner.OperationId:N}/payload" || asset.Destination != $"media/imported/{owner.ModeId:N}") throw new RecoveryRequiredException("素材の管理記録が一致しません。");
     }
     private static void ValidateJournal(TransactionJournal journal, Guid id)
