@@ -10,7 +10,7 @@ namespace ChatWithCharacters.Windows;
 public sealed class ClipboardDiagnostic(nint owner) : IClipboardBackend, IDisposable
 {
     private readonly Dictionary<uint, byte[]> original = [];
-    private uint expected;
+    private uint expectedSequence;
     private bool captured;
     private bool wrote;
     private byte[]? writtenText;
@@ -51,7 +51,7 @@ public sealed class ClipboardDiagnostic(nint owner) : IClipboardBackend, IDispos
             }
             // Taken while the clipboard is still open, so any later change by another program
             // shows up as a different sequence number.
-            expected = GetClipboardSequenceNumber();
+            expectedSequence = GetClipboardSequenceNumber();
             captured = true;
             Result = "protected-in-memory";
             return true;
@@ -79,7 +79,7 @@ public sealed class ClipboardDiagnostic(nint owner) : IClipboardBackend, IDispos
         {
             // A changed sequence number means the user copied something after Capture; their
             // content wins and nothing is written.
-            if (GetClipboardSequenceNumber() != expected) { Result = "user-change-preserved"; return Task.FromResult(false); }
+            if (GetClipboardSequenceNumber() != expectedSequence) { Result = "user-change-preserved"; return Task.FromResult(false); }
             // The trailing NUL is part of the bytes so CF_UNICODETEXT (13) is terminated and
             // StillOurText can compare the exact same buffer.
             writtenText = System.Text.Encoding.Unicode.GetBytes(text + "\0");
@@ -88,7 +88,7 @@ public sealed class ClipboardDiagnostic(nint owner) : IClipboardBackend, IDispos
             // the finally block from freeing it; wrote is set after emptying so Restore runs even
             // if the set fails.
             try { if (!EmptyClipboard()) return Task.FromResult(false); wrote = true; if (SetClipboardData(13, handle) == 0) return Task.FromResult(false); handle = 0; Result = "diagnostic-copy-succeeded"; return Task.FromResult(true); }
-            finally { if (handle != 0) GlobalFree(handle); expected = GetClipboardSequenceNumber(); }
+            finally { if (handle != 0) GlobalFree(handle); expectedSequence = GetClipboardSequenceNumber(); }
         }
         finally { CloseClipboard(); }
     }
@@ -102,7 +102,7 @@ public sealed class ClipboardDiagnostic(nint owner) : IClipboardBackend, IDispos
         {
             // If the clipboard changed but still holds exactly our text, it is restored; otherwise
             // the newer content is left alone and counted as success.
-            if (GetClipboardSequenceNumber() != expected && !StillOurText()) { Result = "newer-clipboard-preserved"; wrote = false; return true; }
+            if (GetClipboardSequenceNumber() != expectedSequence && !StillOurText()) { Result = "newer-clipboard-preserved"; wrote = false; return true; }
             // All handles are allocated before EmptyClipboard so an allocation failure leaves the
             // current clipboard in place.
             foreach (var pair in original) allocated.Add(pair.Key, Allocate(pair.Value));

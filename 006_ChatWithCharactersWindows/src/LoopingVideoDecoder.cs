@@ -104,25 +104,25 @@ internal sealed class LoopingVideoDecoder : IDisposable
             MediaFoundationNative.EnsureStarted();
             stop.Token.ThrowIfCancellationRequested();
             MediaFoundationNative.Check(MediaFoundationNative.MFCreateAttributes(out attributes, 1));
-            var processing = ProcessingKey;
+            var processingKey = ProcessingKey;
             // Enables the reader's video processing so it can convert to the RGB32 type requested
             // below.
-            MediaFoundationNative.Check(attributes.SetUINT32(ref processing, 1));
+            MediaFoundationNative.Check(attributes.SetUINT32(ref processingKey, 1));
             MediaFoundationNative.Check(MediaFoundationNative.MFCreateSourceReaderFromURL(NativeMediaPath.Resolve(path),
                 attributes, out reader));
             // Every stream is deselected first so only the first video stream produces samples.
             MediaFoundationNative.Check(reader.SetStreamSelection(AllStreams, false));
             MediaFoundationNative.Check(reader.SetStreamSelection(FirstVideo, true));
             MediaFoundationNative.Check(MediaFoundationNative.MFCreateMediaType(out type));
-            var major = MajorKey; var video = VideoType; var subtypeKey = SubtypeKey; var subtype = Rgb32;
-            MediaFoundationNative.Check(type.SetGUID(ref major, ref video));
+            var majorKey = MajorKey; var videoType = VideoType; var subtypeKey = SubtypeKey; var subtype = Rgb32;
+            MediaFoundationNative.Check(type.SetGUID(ref majorKey, ref videoType));
             MediaFoundationNative.Check(type.SetGUID(ref subtypeKey, ref subtype));
             MediaFoundationNative.Check(reader.SetCurrentMediaType(FirstVideo, nint.Zero, type));
             var format = Format(reader);
             (Width, Height) = (format.Width, format.Height);
             opened.SetResult();
             var loop = 0;
-            long loopDuration = 0, previous = 0;
+            long loopDuration = 0, earlierPasses = 0;
             long? first = null;
             var sampleSeen = false;
             while (true)
@@ -145,18 +145,17 @@ internal sealed class LoopingVideoDecoder : IDisposable
                             // 100 ns (about 1/30 s).
                             var duration = sample.GetSampleDuration(out var rawDuration) >= 0 && rawDuration > 0
                                 ? rawDuration : 333_333;
-                            var sourceStart = first ?? position;
                             first ??= position;
                             // Times are rebased to the first sample of each pass, so a file
                             // starting at 5,000,000 gives that sample raw 0.
-                            var raw = Math.Max(0, position - sourceStart);
+                            var raw = Math.Max(0, position - first.Value);
                             // The pass length is the furthest sample end, e.g. raw 9,666,667 plus
                             // 333,333 gives 10,000,000.
                             loopDuration = Math.Max(loopDuration, checked(raw + duration));
                             sampleSeen = true;
                             // Due adds earlier passes' lengths, so pass 1 at raw 0 after a
                             // 10,000,000 pass is due at 10,000,000.
-                            var frame = Copy(sample, format, raw, checked(previous + raw), loop,
+                            var frame = Copy(sample, format, raw, checked(earlierPasses + raw), loop,
                                 readWatch);
                             // The frame is disposed if the write is cancelled or fails, because
                             // the channel never took it.
@@ -172,22 +171,22 @@ internal sealed class LoopingVideoDecoder : IDisposable
                     // it fails instead.
                     if (!sampleSeen || loopDuration <= 0)
                         throw new InvalidDataException("動画のフレームを読み取れませんでした。");
-                    previous = checked(previous + loopDuration);
+                    earlierPasses = checked(earlierPasses + loopDuration);
                     loop = checked(loop + 1);
                     loopDuration = 0;
                     first = null;
                     sampleSeen = false;
                     // A 24-byte PROPVARIANT of type VT_I8 with value 0 seeks to the start; a
                     // GUID_NULL time format means 100 ns units.
-                    var zero = Marshal.AllocCoTaskMem(24);
+                    var startPosition = Marshal.AllocCoTaskMem(24);
                     try
                     {
-                        for (var i = 0; i < 24; i++) Marshal.WriteByte(zero, i, 0);
-                        Marshal.WriteInt16(zero, 20); // PROPVARIANT VT_I8
-                        var timePropertySystem = Guid.Empty;
-                        MediaFoundationNative.Check(reader.SetCurrentPosition(ref timePropertySystem, zero));
+                        for (var i = 0; i < 24; i++) Marshal.WriteByte(startPosition, i, 0);
+                        Marshal.WriteInt16(startPosition, 20); // PROPVARIANT VT_I8
+                        var timeFormat = Guid.Empty;
+                        MediaFoundationNative.Check(reader.SetCurrentPosition(ref timeFormat, startPosition));
                     }
-                    finally { Marshal.FreeCoTaskMem(zero); }
+                    finally { Marshal.FreeCoTaskMem(startPosition); }
                 }
             }
         }
@@ -226,8 +225,8 @@ internal sealed class LoopingVideoDecoder : IDisposable
         MediaFoundationNative.Check(reader.GetCurrentMediaType(FirstVideo, out var output));
         try
         {
-            var size = SizeKey;
-            MediaFoundationNative.Check(output.GetUINT64(ref size, out var packed));
+            var sizeKey = SizeKey;
+            MediaFoundationNative.Check(output.GetUINT64(ref sizeKey, out var packed));
             // MF_MT_FRAME_SIZE packs width in the high 32 bits and height in the low 32 bits.
             var width = checked((int)((ulong)packed >> 32));
             var height = checked((int)((ulong)packed & uint.MaxValue));
@@ -235,9 +234,9 @@ internal sealed class LoopingVideoDecoder : IDisposable
             // in Copy.
             if (width <= 0 || height <= 0 || (long)width * height > 16_000_000)
                 throw new InvalidDataException("動画の画素数は1600万までです。");
-            var identity = StrideKey;
+            var strideKey = StrideKey;
             // Without a stride attribute, tightly packed rows of width*4 bytes are assumed.
-            var stride = output.GetUINT32(ref identity, out var rawStride) >= 0 ? rawStride : checked(width * 4);
+            var stride = output.GetUINT32(ref strideKey, out var rawStride) >= 0 ? rawStride : checked(width * 4);
             // A negative stride means bottom-up rows; int.MinValue is rejected because Math.Abs
             // would overflow on it.
             if (stride == int.MinValue || Math.Abs(stride) < width * 4)
@@ -253,14 +252,14 @@ internal sealed class LoopingVideoDecoder : IDisposable
         MediaFoundationNative.Check(sample.ConvertToContiguousBuffer(out var buffer));
         try
         {
-            MediaFoundationNative.Check(buffer.Lock(out var source, out _, out var current));
+            MediaFoundationNative.Check(buffer.Lock(out var source, out _, out var currentLength));
             try
             {
                 var row = checked(format.Width * 4);
                 var absoluteStride = Math.Abs(format.Stride);
                 // The last row needs only row bytes, not a full stride, so the check is
                 // stride*(height-1)+row.
-                if ((long)absoluteStride * (format.Height - 1) + row > current)
+                if ((long)absoluteStride * (format.Height - 1) + row > currentLength)
                     throw new InvalidDataException("動画フレームのバッファが不足しています。");
                 // The pooled array may be larger than needed; readers must use Width and Height,
                 // not Buffer.Length.

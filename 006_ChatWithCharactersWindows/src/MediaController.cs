@@ -12,7 +12,7 @@ using System.Windows.Threading;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// WindowにPNG、JPEG、GIFを表示する。GIFのフレームとループ位置は共通タイマーとディレイで制御する。
+/// WindowにPNG、JPEG、GIF、MP4、WMVを表示する。GIFのフレームとループ位置は共通タイマーとディレイで制御する。
 /// </summary>
 public sealed class MediaController : IDisposable
 {
@@ -44,7 +44,7 @@ public sealed class MediaController : IDisposable
     public int GifLoops { get; private set; }
     public Stretch CurrentStretch => image.Stretch;
     public BitmapSource? CurrentBitmap => image.Source as BitmapSource;
-    /// <summary>動画の停止画像を行わず、0秒へ戻した回数。</summary>
+    /// <summary>動画が末尾から0秒へ戻った回数。</summary>
     public int VideoLoops { get; private set; }
     public bool VideoOpened { get; private set; }
     public int VideoOpenNotifications { get; private set; }
@@ -61,15 +61,14 @@ public sealed class MediaController : IDisposable
 
     public string Status => message.Text;
     public int ActiveTimers => timer.IsEnabled ? 1 : 0;
-    public MediaSettings ViewSettings => current ?? new MediaSettings("", "contain", true, 1, 0, 0);
+    public MediaSettings ViewSettings => current ?? new MediaSettings();
 
     public MediaController(Func<string, string> resolve)
     {
         this.resolve = resolve;
         // The layout is reapplied whenever the surface resizes, because pan offsets depend on
         // ActualWidth and ActualHeight.
-        SizeChangedEventHandler layout = (_, _) => ApplyView();
-        Surface.SizeChanged += layout;
+        Surface.SizeChanged += (_, _) => ApplyView();
         content.RenderTransform = new TransformGroup { Children = { scale, translate } };
         content.RenderTransformOrigin = new Point(.5, .5);
         content.Children.Add(image);
@@ -151,14 +150,14 @@ public sealed class MediaController : IDisposable
                 token.ThrowIfCancellationRequested();
                 if (extension == ".gif") return (null, new AnimatedGif(bytes));
                 using MemoryStream stream = new(bytes, false);
-                BitmapFrame image = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
+                BitmapFrame frame = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
                 // The pixel count is multiplied as long because two int sides can overflow. For
                 // example, 5000 x 4000 = 20,000,000 exceeds the 16,000,000 limit.
-                if ((long)image.PixelWidth * image.PixelHeight > 16_000_000) throw new InvalidDataException("画像の画素数は1600万までです。");
+                if ((long)frame.PixelWidth * frame.PixelHeight > 16_000_000) throw new InvalidDataException("画像の画素数は1600万までです。");
                 // The bitmap is frozen so that it can leave the Task.Run thread and be assigned on
                 // the UI thread.
-                image.Freeze();
-                return (image, null);
+                frame.Freeze();
+                return (frame, null);
             }
             var decoded = await Task.Run(DecodeAsync, token);
             // The decode may finish after a newer ApplyAsync, after Dispose or after cancellation.
@@ -219,7 +218,7 @@ public sealed class MediaController : IDisposable
                 }
                 // Each new pass restarts the sound, so a looping video is not silent after the first.
                 if (frame.Loop > VideoLoops && !settings.VideoMuted && !videoSoundUnavailable) ObserveVideo(RestartVideoSoundAsync(path, mine, id));
-                Stopwatch frameBudget = Stopwatch.StartNew();
+                Stopwatch writeWatch = Stopwatch.StartNew();
                 VideoDueMilliseconds = (frame.Position + mine.Delay - mine.PlaybackElapsed).TotalMilliseconds;
                 WriteableBitmap bitmap = (WriteableBitmap)image.Source;
                 try
@@ -245,7 +244,7 @@ public sealed class MediaController : IDisposable
                 finally
                 {
                     VideoPosition = frame.Position; VideoLoops = frame.Loop;
-                    VideoDecodeMilliseconds = frameBudget.Elapsed.TotalMilliseconds;
+                    VideoDecodeMilliseconds = writeWatch.Elapsed.TotalMilliseconds;
                     frame.Dispose();
                 }
             }
@@ -295,7 +294,7 @@ public sealed class MediaController : IDisposable
     }
     public MediaSettings SetView(double zoom, double panX, double panY)
     {
-        MediaSettings settings = current ?? new MediaSettings("", "contain", true, 1, 0, 0);
+        MediaSettings settings = current ?? new MediaSettings();
         // Zoom is clamped to 0.1 to 5 and pan to -2 to 2, in units of half the surface size.
         current = settings with { Zoom = Math.Clamp(zoom, .1, 5), PanX = Math.Clamp(panX, -2, 2), PanY = Math.Clamp(panY, -2, 2) };
         ApplyView();

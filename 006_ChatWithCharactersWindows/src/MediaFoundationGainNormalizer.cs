@@ -71,9 +71,8 @@ public sealed class MediaFoundationGainNormalizer : IAudioGainNormalizer
 
     private static double Analyze(string path, CancellationToken token)
     {
-        // Flag 0 requests a multithreaded apartment. Any non-negative result, including S_FALSE,
-        // must be balanced by CoUninitialize.
-        var init = MediaFoundationNative.CoInitializeEx(nint.Zero, 0u);
+        // Any non-negative result, including S_FALSE, must be balanced by CoUninitialize.
+        var init = MediaFoundationNative.CoInitializeEx(nint.Zero, MediaFoundationNative.COINIT_MULTITHREADED);
         MediaFoundationNative.Check(init);
         MediaFoundationNative.IMFSourceReader? reader = null;
         MediaFoundationNative.IMFMediaType? type = null;
@@ -90,17 +89,17 @@ public sealed class MediaFoundationGainNormalizer : IAudioGainNormalizer
 
             // The static readonly GUIDs are copied into locals because readonly fields cannot be
             // passed by ref to SetGUID.
-            var majorType = MediaTypeMajor;
+            var majorKey = MediaTypeMajor;
             var audioType = MediaTypeAudio;
-            var subtype = MediaTypeSubtype;
+            var subtypeKey = MediaTypeSubtype;
             var pcm = AudioPcm;
             var channelsKey = AudioChannels;
             var sampleRateKey = AudioSamplesPerSecond;
             var bitsKey = AudioBitsPerSample;
             var blockKey = AudioBlockAlignment;
             var bytesKey = AudioAverageBytesPerSecond;
-            MediaFoundationNative.Check(type.SetGUID(ref majorType, ref audioType));
-            MediaFoundationNative.Check(type.SetGUID(ref subtype, ref pcm));
+            MediaFoundationNative.Check(type.SetGUID(ref majorKey, ref audioType));
+            MediaFoundationNative.Check(type.SetGUID(ref subtypeKey, ref pcm));
             MediaFoundationNative.Check(type.SetUINT32(ref channelsKey, Channels));
             MediaFoundationNative.Check(type.SetUINT32(ref sampleRateKey, SampleRate));
             MediaFoundationNative.Check(type.SetUINT32(ref bitsKey, BitsPerSample));
@@ -170,7 +169,7 @@ public sealed class MediaFoundationGainNormalizer : IAudioGainNormalizer
                             for (var offset = 0; offset + 1 < length; offset += 2)
                             {
                                 // Dividing by 32768 maps samples to [-1, 1). -32768 becomes
-                                // exactly 1.0, which makes byPeak 0.95.
+                                // exactly -1.0, whose absolute value 1.0 makes byPeak 0.95.
                                 var sample16 = Marshal.ReadInt16(data, offset) / 32768d;
                                 var absolute = Math.Abs(sample16);
                                 if (absolute > peak) { peak = absolute; }
