@@ -47,16 +47,16 @@ public partial class App : Application
     {
         StartupWindow? startup = null;
         base.OnStartup(e);
-        bool smoke = e.Args.Contains("--ui-smoke-test", StringComparer.Ordinal);
+        bool uiSmoke = e.Args.Contains("--ui-smoke-test", StringComparer.Ordinal);
         bool restartSmoke = e.Args.Contains("--ui-restart-test", StringComparer.Ordinal);
-        bool stage7Smoke = e.Args.Contains("--stage7-smoke-test", StringComparer.Ordinal);
-        bool stage8Smoke = e.Args.Contains("--stage8-smoke-test", StringComparer.Ordinal);
+        bool enduranceSmoke = e.Args.Contains("--stage7-smoke-test", StringComparer.Ordinal);
+        bool relocationSmoke = e.Args.Contains("--stage8-smoke-test", StringComparer.Ordinal);
         bool mediaSmoke = e.Args.Contains("--media-smoke-test", StringComparer.Ordinal);
         bool sessionSmoke = e.Args.Contains("--session-smoke-test", StringComparer.Ordinal);
         bool peerSmoke = e.Args.Contains("--session-peer-test", StringComparer.Ordinal);
         bool uiFault = e.Args.Contains("--fault-ui-test", StringComparer.Ordinal);
         bool taskFault = e.Args.Contains("--fault-task-test", StringComparer.Ordinal);
-        bool smokeRun = stage8Smoke || stage7Smoke || smoke || restartSmoke || mediaSmoke
+        bool smokeRun = relocationSmoke || enduranceSmoke || uiSmoke || restartSmoke || mediaSmoke
             || sessionSmoke || peerSmoke || uiFault || taskFault
             || e.Args.Contains("--smoke-test", StringComparer.Ordinal);
         diagnosticRun = smokeRun;
@@ -135,12 +135,12 @@ public partial class App : Application
                     {
                         // A plain --smoke-test matches none of these and goes to CompleteSmokeTest
                         // instead.
-                        if (stage8Smoke || stage7Smoke || smoke || restartSmoke || mediaSmoke || sessionSmoke || peerSmoke)
+                        if (relocationSmoke || enduranceSmoke || uiSmoke || restartSmoke || mediaSmoke || sessionSmoke || peerSmoke)
                         {
                             try
                             {
-                                if (stage8Smoke) await Stage8Smoke.RunAsync(window, paths);
-                                else if (stage7Smoke) await Stage7Smoke.RunAsync(window, paths);
+                                if (relocationSmoke) await RelocationSmoke.RunAsync(window, paths);
+                                else if (enduranceSmoke) await EnduranceSmoke.RunAsync(window, paths);
                                 else if (sessionSmoke) await SessionSmoke.RunAsync(window, paths);
                                 else if (peerSmoke) await SessionSmoke.PeerAsync(window, paths);
                                 else if (mediaSmoke) await MediaSmoke.RunAsync(window, paths);

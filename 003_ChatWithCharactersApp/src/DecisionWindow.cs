@@ -35,7 +35,7 @@ public sealed class DecisionWindow : Window
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         // メッセージは長くなり得るので、内部スクロールにしてボタン行を押し出さない
-        var message_view = new ScrollViewer
+        var messageView = new ScrollViewer
         {
             Content = new TextBlock
             {
@@ -44,7 +44,7 @@ public sealed class DecisionWindow : Window
             },
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         };
-        root.Children.Add(message_view);
+        root.Children.Add(messageView);
 
         // A null initialText means no input box; an empty string still shows one.
         if (initialText is not null)

@@ -19,7 +19,7 @@ public sealed class LayoutPreview : Canvas, IDisposable
     private readonly Thumb move = Handle("移動", Cursors.SizeAll);
     private readonly Thumb resize = Handle("サイズ変更", Cursors.SizeNWSE);
     private readonly Thumb split = Handle("素材とブラウザの境界", Cursors.SizeWE);
-    private readonly Thumb bottom = Handle("BGMの境界", Cursors.SizeNS);
+    private readonly Thumb bgmSplit = Handle("BGMの境界", Cursors.SizeNS);
     private ModeEditor? subscribed;
     private bool disposed;
     private double scale = 1;
@@ -32,7 +32,7 @@ public sealed class LayoutPreview : Canvas, IDisposable
         SetResourceReference(BackgroundProperty, "Background");
         // Children draw in this order, so the resize handle goes last to sit on top where it
         // overlaps the split and BGM handles.
-        foreach (var child in new UIElement[] { outline, image, browser, bgm, move, split, bottom, resize })
+        foreach (var child in new UIElement[] { outline, image, browser, bgm, move, split, bgmSplit, resize })
             Children.Add(child);
         Loaded += (_, _) => Attach();
         Unloaded += (_, _) => Detach();
@@ -43,7 +43,7 @@ public sealed class LayoutPreview : Canvas, IDisposable
         move.DragDelta += (_, e) => Drag("move", e.HorizontalChange, e.VerticalChange);
         resize.DragDelta += (_, e) => Drag("resize", e.HorizontalChange, e.VerticalChange);
         split.DragDelta += (_, e) => Drag("split", e.HorizontalChange, e.VerticalChange);
-        bottom.DragDelta += (_, e) => Drag("bgm", e.HorizontalChange, e.VerticalChange);
+        bgmSplit.DragDelta += (_, e) => Drag("bgm", e.HorizontalChange, e.VerticalChange);
     }
 
     private static Border Box(string resource)
@@ -141,7 +141,7 @@ public sealed class LayoutPreview : Canvas, IDisposable
             // The split handle is 6 wide and centred on the image/browser border, hence the offset
             // of 3; the BGM handle does the same vertically.
             Place(split, x + imageWidth - 3, y + 14, 6, height - bgmHeight - 14);
-            Place(bottom, x, y + height - bgmHeight - 3, width, 6);
+            Place(bgmSplit, x, y + height - bgmHeight - 3, width, 6);
             // A successful render undoes the dimming and disabling from an earlier failure.
             Opacity = 1;
             IsEnabled = true;

@@ -23,7 +23,7 @@ public static class OwnedWindowCapture
     [DllImport("gdi32.dll", SetLastError = true)] private static extern bool BitBlt(nint target, int x, int y, int width, int height, nint source, int sourceX, int sourceY, uint operation);
     [DllImport("gdi32.dll")] private static extern bool DeleteObject(nint value);
     [DllImport("gdi32.dll")] private static extern bool DeleteDC(nint dc);
-    private const uint SourceCopy = 0x00CC0020, CaptureLayered = 0x40000000;
+    private const uint SourceCopy = 0x00CC0020, CaptureBlt = 0x40000000;
 
     /// <summary>
     /// Throws InvalidOperationException when the element is not on screen or another program's window
@@ -43,7 +43,7 @@ public static class OwnedWindowCapture
         var previous = SelectObject(memory, bitmap);
         try
         {
-            if (!BitBlt(memory, 0, 0, width, height, screen, x, y, SourceCopy | CaptureLayered)) throw new Win32Exception(Marshal.GetLastWin32Error());
+            if (!BitBlt(memory, 0, 0, width, height, screen, x, y, SourceCopy | CaptureBlt)) throw new Win32Exception(Marshal.GetLastWin32Error());
             SelectObject(memory, previous);
             var result = Imaging.CreateBitmapSourceFromHBitmap(bitmap, 0, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
             result.Freeze();

@@ -37,7 +37,7 @@ public partial class SettingsWindow : Window
         };
         editor.PropertyChanged += Editor_Changed;
         previousMode = editor.Selected;
-        if (previousMode is not null) previousMode.PropertyChanged += Mode_Changed;
+        if (previousMode is not null) previousMode.PropertyChanged += SelectedMode_PropertyChanged;
         SourceInitialized += (_, _) =>
         {
             DarkTitleBar.Apply(this);
@@ -58,7 +58,7 @@ public partial class SettingsWindow : Window
         Closed += async (_, _) =>
         {
             editor.PropertyChanged -= Editor_Changed;
-            if (previousMode is not null) previousMode.PropertyChanged -= Mode_Changed;
+            if (previousMode is not null) previousMode.PropertyChanged -= SelectedMode_PropertyChanged;
             previousMode = null;
             LayoutPreview.Dispose();
             DataContext = null;
@@ -87,9 +87,9 @@ public partial class SettingsWindow : Window
         // Switching modes abandons the draft copy of the old mode. The PropertyChanged
         // subscription moves to the new mode so theme refresh follows the selection.
         CancelDraftCopy();
-        if (previousMode is not null) previousMode.PropertyChanged -= Mode_Changed;
+        if (previousMode is not null) previousMode.PropertyChanged -= SelectedMode_PropertyChanged;
         previousMode = Editor.Selected;
-        if (previousMode is not null) previousMode.PropertyChanged += Mode_Changed;
+        if (previousMode is not null) previousMode.PropertyChanged += SelectedMode_PropertyChanged;
         RefreshTheme(); RestoreScroll(); UpdateBgmButtons();
     }
 
@@ -146,7 +146,7 @@ public partial class SettingsWindow : Window
         finally { if (draftCopy == request) draftCopy = null; }
     }
 
-    private void Mode_Changed(object? sender, PropertyChangedEventArgs e)
+    private void SelectedMode_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         // A null property name means every property changed, so it also triggers a theme refresh.
         if (e.PropertyName is null or nameof(ModeEditor.PreviewPalette)) RefreshTheme();
@@ -159,11 +159,11 @@ public partial class SettingsWindow : Window
         // Scale is parsed in the current culture first, then the invariant one, and clamped to 0.8
         // to 1.5. For example "2" gives 1.5, "1,2" in a comma-decimal culture gives 1.2, and
         // "abc", "NaN" or "∞" fall back to 1.
-        double size = (double.TryParse(mode.Scale, NumberStyles.Float, CultureInfo.CurrentCulture, out var parsed)
+        double scale = (double.TryParse(mode.Scale, NumberStyles.Float, CultureInfo.CurrentCulture, out var parsed)
             || double.TryParse(mode.Scale, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed))
             && double.IsFinite(parsed) ? Math.Clamp(parsed, .8, 1.5) : 1;
         ThemeResources.Apply(this, mode.PreviewPalette,
-            new TextSettings(mode.Font, size, mode.Weight));
+            new TextSettings(mode.Font, scale, mode.Weight));
     }
 
     private async Task Execute(Func<Task> action)

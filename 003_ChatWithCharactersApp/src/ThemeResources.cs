@@ -32,9 +32,9 @@ public static class ThemeResources
             ("RawSecondaryText", palette.SecondaryText), ("RawAccent", palette.Accent), ("RawButton", palette.Button),
             ("RawButtonText", palette.ButtonText)
         }) Set(name, value);
-        text ??= new TextSettings("Yu Gothic UI", 1.0, "Normal");
+        text ??= new TextSettings();
         // A font that is not installed falls back to Yu Gothic UI. The name match ignores case.
-        var family = Fonts.SystemFontFamilies.FirstOrDefault(family => family.Source.Equals(text.Font, StringComparison.OrdinalIgnoreCase)) ?? new FontFamily("Yu Gothic UI");
+        var family = Fonts.SystemFontFamilies.FirstOrDefault(installed => installed.Source.Equals(text.Font, StringComparison.OrdinalIgnoreCase)) ?? new FontFamily("Yu Gothic UI");
         target.Resources["AppFont"] = family;
         // Sizes scale from 14, 12 and 22 points; for example, a scale of 1.5 gives 21, 18 and 33.
         target.Resources["AppFontSize"] = 14.0 * text.Scale;

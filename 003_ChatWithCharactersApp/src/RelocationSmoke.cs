@@ -9,7 +9,7 @@ namespace ChatWithCharacters.App;
 /// Self-check that imported modes still play after their folder moves; it passes only if every wait
 /// finishes within 20 seconds.
 /// </summary>
-internal static class Stage8Smoke
+internal static class RelocationSmoke
 {
     public static async Task RunAsync(MainWindow main, PortablePaths paths)
     {

@@ -10,13 +10,13 @@ using ChatWithCharacters.Windows;
 
 namespace ChatWithCharacters.App;
 
-internal static class Stage7Smoke
+internal static class EnduranceSmoke
 {
     /// <summary>
     /// The clipboard double counts every attempt and, when unavailable, reports failure without
     /// storing text. This lets retry counts be checked exactly.
     /// </summary>
-    private sealed class Clipboard : IClipboardBackend
+    private sealed class ClipboardDouble : IClipboardBackend
     {
         public int Attempts;
         public bool Available = true;
@@ -72,12 +72,12 @@ internal static class Stage7Smoke
     private static async Task<(WeakReference Window, WeakReference Preview, ModeEditor Editor)> OpenClose(MainWindow main)
     {
         var editor = await main.ViewModel.OpenSettingsAsync();
-        var window = new SettingsWindow(main, editor, new UiSmoke.Decisions(), new Clipboard()) { ShowActivated = false };
+        var window = new SettingsWindow(main, editor, new UiSmoke.Decisions(), new ClipboardDouble()) { ShowActivated = false };
         window.Show();
         Section(window, "layout");
         await Settle();
-        var preview = editor.Selected;
-        var references = (new WeakReference(window), new WeakReference(window.FindName("LayoutPreview")), preview);
+        var selected = editor.Selected;
+        var references = (new WeakReference(window), new WeakReference(window.FindName("LayoutPreview")), selected);
         window.Close();
         await Settle();
         Require(!window.IsVisible, "Settings did not close.");
@@ -103,7 +103,7 @@ internal static class Stage7Smoke
         var baseline = await repo.LoadAsync();
         await main.ViewModel.StartAsync();
         await main.PlaybackReady;
-        var clipboard = new Clipboard();
+        var clipboard = new ClipboardDouble();
         var editor = await main.ViewModel.OpenSettingsAsync();
         var settings = new SettingsWindow(main, editor, new UiSmoke.Decisions(), clipboard);
         settings.Show();
@@ -176,9 +176,9 @@ internal static class Stage7Smoke
         MediaSmoke.Images(folder);
         // When the variable is unset the empty folder makes Path.Combine resolve file names
         // against the working directory.
-        string audioFolder = Environment.GetEnvironmentVariable("CWC_MEDIA_TEST_FIXTURES") ?? "";
+        string fixtureFolder = Environment.GetEnvironmentVariable("CWC_MEDIA_TEST_FIXTURES") ?? "";
         foreach (var name in new[] { "tone.wav", "tone.mp3", "chime.wav", "video.mp4" })
-            File.Copy(Path.Combine(audioFolder, name), Path.Combine(folder, name));
+            File.Copy(Path.Combine(fixtureFolder, name), Path.Combine(folder, name));
 
         activeId = main.ViewModel.ActiveMode.Id;
         var mode = baseline.Data.Modes.Single(m => m.Id == activeId) with
@@ -206,7 +206,7 @@ internal static class Stage7Smoke
             File.WriteAllText(Path.Combine(paths.Diagnostics, "stage7-cycle-trace.json"),
                 System.Text.Json.JsonSerializer.Serialize(cycleTrace));
         }
-        long initialPrivate = 0; int initialHandles = 0;
+        long baselinePrivate = 0; int baselineHandles = 0;
         Trace(0, "none", "before-loop");
         for (int cycle = 0; cycle < 60; cycle++)
         {
@@ -256,14 +256,14 @@ internal static class Stage7Smoke
                 {
                     // The first quiescent sample, after cycle 10, becomes the baseline. Later
                     // samples are compared against it, not against the start of the run.
-                    process.Refresh(); initialPrivate = initialPrivate == 0 ? process.PrivateMemorySize64 : initialPrivate;
-                    initialHandles = initialHandles == 0 ? process.HandleCount : initialHandles;
+                    process.Refresh(); baselinePrivate = baselinePrivate == 0 ? process.PrivateMemorySize64 : baselinePrivate;
+                    baselineHandles = baselineHandles == 0 ? process.HandleCount : baselineHandles;
                     samples.Add(new { cycle = cycle + 1, seconds = watch.Elapsed.TotalSeconds, media = name, activeHandles, quiescent = "all-media-and-audio-stopped", privateBytes = process.PrivateMemorySize64, process.HandleCount, windows = references.Count(r => r.Window.IsAlive), previews = references.Count(r => r.Preview.IsAlive) });
                     File.WriteAllText(Path.Combine(paths.Diagnostics, "stage7-progress.json"), System.Text.Json.JsonSerializer.Serialize(new { cycle = cycle + 1, seconds = watch.Elapsed.TotalSeconds, samples }));
                     Require(references.All(r => !r.Window.IsAlive && !r.Preview.IsAlive), "Closed settings or preview is retained: windows=" + references.Count(r => r.Window.IsAlive) + ", previews=" + references.Count(r => r.Preview.IsAlive));
                     // The bounds are 128 MiB (134,217,728 bytes) of private memory and 100 handles
                     // above the cycle-10 baseline.
-                    Require(process.PrivateMemorySize64 - initialPrivate < 134_217_728 && process.HandleCount - initialHandles < 100, "Sustained memory/handle growth exceeded diagnostic bounds.");
+                    Require(process.PrivateMemorySize64 - baselinePrivate < 134_217_728 && process.HandleCount - baselineHandles < 100, "Sustained memory/handle growth exceeded diagnostic bounds.");
                     File.WriteAllText(Path.Combine(paths.Diagnostics, "stage7-progress.json"), System.Text.Json.JsonSerializer.Serialize(new { cycle = cycle + 1, seconds = watch.Elapsed.TotalSeconds, samples }));
                 }
             }
