@@ -119,7 +119,7 @@ internal static class MediaSmoke
         // Exactly one player must be active before sampling. A second player would mean a loop
         // restarted by opening a new decoder.
         Require(media.ActiveVideoPlayers == 1, "Video decoder did not start.");
-        // Leave process startup/JIT outside the psychophysical measurement window.
+        // Waits for the first coloured frame, so startup and JIT time stay outside the measured loops.
         await Until(() => HasColor(capture()));
         // Loop numbers are measured relative to this baseline, because earlier fit and reload
         // steps may already have advanced the counter.
@@ -337,7 +337,7 @@ internal static class MediaSmoke
     private static void Click(Button button)
     {
         Require(button.IsEnabled, "Button is disabled: " + button.Name);
-        button.RaiseEvent(new System.Windows.RoutedEventArgs(Button.ClickEvent));
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     }
 
     /// <summary>Creates a real PCM-16 stereo tone so synthetic normalizer fixtures exercise the actual decoders.</summary>
@@ -607,8 +607,8 @@ internal static class MediaSmoke
             Require(Pixel(difference, 0, 0)[2] == 255 && Pixel(difference, 1, 1)[1] == 255,
                 "Difference frame was not composited.");
             var restored = gif.Render(2);
-            // Background disposal of the green square leaves (1,1) with no green, while red at
-            // (0,0) survives.
+            // Background disposal of the green square leaves (1,1) with no green, and frame 2's
+            // blue pixel shows at (0,0).
             Require(Pixel(restored, 0, 0)[0] == 255 && Pixel(restored, 1, 1)[1] == 0,
                 "Restore-background disposal did not clear prior rectangle.");
             var previous = gif.Render(3);
@@ -658,7 +658,7 @@ internal static class MediaSmoke
                 await ApplyMode(ModeFor("image.png", "contain"));
                 // Gives the old renderer time to be torn down before the visual tree is inspected.
                 await Task.Delay(250);
-                Require(main.Media.ActiveVideoPlayers == 0 && ((Grid)main.Media.Surface.Children[0]).Children.OfType<System.Windows.Controls.MediaElement>().Count() == 0,
+                Require(main.Media.ActiveVideoPlayers == 0 && ((Grid)main.Media.Surface.Children[0]).Children.OfType<MediaElement>().Count() == 0,
                     "Video renderer survived replacement.");
                 await Until(() => main.Media.PendingVideoResources == 0);
                 Released(Path.Combine(folder, file));
@@ -971,8 +971,8 @@ internal static class MediaSmoke
                 Layout = new LayoutSettings(20, 20, 680, 420, false, .35, 88)
             };
             await ApplyMode(layoutMode);
-            var left = (System.Windows.Controls.ScrollViewer)main.FindName("BgmLeftScroll");
-            var right = (System.Windows.Controls.ScrollViewer)main.FindName("BgmRightScroll");
+            var left = (ScrollViewer)main.FindName("BgmLeftScroll");
+            var right = (ScrollViewer)main.FindName("BgmRightScroll");
             Require(left.VerticalScrollBarVisibility == ScrollBarVisibility.Auto &&
                 right.VerticalScrollBarVisibility == ScrollBarVisibility.Auto &&
                 !ReferenceEquals(left, right), "BGM halves do not scroll independently.");

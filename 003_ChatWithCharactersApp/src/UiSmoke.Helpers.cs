@@ -102,7 +102,7 @@ internal static partial class UiSmoke
     internal sealed class Decisions : IUiInteraction
     {
         /// <summary>The answer of every file dialog (open and save).</summary>
-        public string Zip { get; set; } = "";
+        public string FileAnswer { get; set; } = "";
         public List<(string Kind, string? InitialDirectory)> BrowseRequests { get; } = [];
         public int ColorCount { get; private set; }
         public int ConflictCount { get; private set; }
@@ -116,9 +116,9 @@ internal static partial class UiSmoke
         public string[] OpenFiles(string kind, bool multiple = false, string? initialDirectory = null)
         {
             BrowseRequests.Add((kind, initialDirectory));
-            return Zip.Length == 0 ? [] : [Zip];
+            return FileAnswer.Length == 0 ? [] : [FileAnswer];
         }
-        public string? SaveFile(string name) => Zip.Length == 0 ? null : Zip;
+        public string? SaveFile(string name) => FileAnswer.Length == 0 ? null : FileAnswer;
         public string? Color(string current) { ColorCount++; return "#112233"; }
     }
 }

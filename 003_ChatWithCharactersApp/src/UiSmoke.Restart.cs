@@ -17,7 +17,7 @@ internal static partial class UiSmoke
     /// </summary>
     private static async Task RestartAsync(PortablePaths paths, MainWindow main)
     {
-        var _ = Directory.CreateDirectory(paths.Diagnostics);
+        Directory.CreateDirectory(paths.Diagnostics);
         var marker = Path.Combine(paths.Diagnostics, "restart-marker.json");
         // The marker's presence means this is the relaunched process.
         if (File.Exists(marker))
@@ -49,7 +49,7 @@ internal static partial class UiSmoke
             // These values were set only in the editor before saving, so reading them back after a
             // reload shows the save reached disk before the restart.
             Require(selected.Browser.StartUrl == "https://example.org/saved-before-restart", "Save did not precede restart.");
-            var layout = reloaded.Data.Modes.Single(mode => mode.Id == modeId).Layout;
+            var layout = selected.Layout;
             Require(layout.Width == 975 && layout.Height == 615 && layout.BgmHeight == 135,
                 "Restart rolled back saved layout.");
             Capture(main, Path.Combine(paths.Diagnostics, "main-after-restart.png"));

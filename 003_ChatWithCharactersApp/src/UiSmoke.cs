@@ -96,7 +96,7 @@ static partial class UiSmoke
     var originalPreviewMode = saved.Data.Modes[1];
     // A hash of settings.json taken before any theme preview. It is compared again after the
     // preview loop to prove that previewing never writes to disk.
-    var originalSettingsBytes = FileHashes.Of(File.ReadAllBytes(paths.ResolveInside("settings.json")));
+    var originalSettingsHash = FileHashes.Of(File.ReadAllBytes(paths.ResolveInside("settings.json")));
     var actionBar = (WrapPanel)main.FindName("SelectionActions")!;
     AssertSelectorActions("mode selector actions sit outside and above the list");
     var originalSelectorSize = new Size(main.Width, main.Height);
@@ -185,7 +185,7 @@ static partial class UiSmoke
     File.WriteAllText(Path.Combine(paths.Diagnostics, "light-panel-tests.json"),
         JsonSerializer.Serialize(previewReports, new JsonSerializerOptions { WriteIndented = true }));
     // Confirms that the theme previews never wrote to settings.json.
-    Assert("theme preview leaves last mode and portable settings unchanged", originalSettingsBytes == FileHashes.Of(File.ReadAllBytes(paths.ResolveInside("settings.json"))));
+    Assert("theme preview leaves last mode and portable settings unchanged", originalSettingsHash == FileHashes.Of(File.ReadAllBytes(paths.ResolveInside("settings.json"))));
     main.ViewModel.ApplySaved(saved);
     modeList.SelectedItem = main.ViewModel.Modes[0];
     await Settle();
@@ -254,14 +254,14 @@ static partial class UiSmoke
     var focusButton = Button(main, "ブラウザ復活");
     // The size is recorded before focus so that any growth from the focus style shows up as a
     // difference of more than 0.1.
-    var focusedButtonSize = new System.Windows.Size(focusButton.ActualWidth, focusButton.ActualHeight);
+    var unfocusedButtonSize = new Size(focusButton.ActualWidth, focusButton.ActualHeight);
     Keyboard.Focus(focusButton);
     main.UpdateLayout();
-    var focusFrame = (Border)((Control)focusButton).Template.FindName("Frame", focusButton);
+    var focusFrame = (Border)focusButton.Template.FindName("Frame", focusButton);
     Assert("button keyboard focus changes color without enlarging or thickening",
-        Math.Abs(focusButton.ActualWidth - focusedButtonSize.Width) < 0.1
-        && Math.Abs(focusButton.ActualHeight - focusedButtonSize.Height) < 0.1
-        && focusFrame.BorderThickness == new System.Windows.Thickness(1));
+        Math.Abs(focusButton.ActualWidth - unfocusedButtonSize.Width) < 0.1
+        && Math.Abs(focusButton.ActualHeight - unfocusedButtonSize.Height) < 0.1
+        && focusFrame.BorderThickness == new Thickness(1));
     Keyboard.ClearFocus();
     var editor = await main.ViewModel.OpenSettingsAsync();
     // The export target is a real folder on disk because the export check tests for the zip file
@@ -271,7 +271,7 @@ static partial class UiSmoke
     // Dialog answers are injected through Decisions, so no native file, color or confirmation
     // dialog opens during the run. The add-track check below expects the appended path to equal
     // this zip path.
-    var decisions = new Decisions { Zip = Path.Combine(diskExportFolder, "UI モード.cwc-mode.zip") };
+    var decisions = new Decisions { FileAnswer = Path.Combine(diskExportFolder, "UI モード.cwc-mode.zip") };
     var settings = new SettingsWindow(main, editor, decisions);
     settings.Saved += main.ViewModel.ApplySaved;
     settings.Show();
@@ -281,52 +281,52 @@ static partial class UiSmoke
     var tabs = (TabControl)settings.FindName("DetailsTabs")!;
     tabs.SelectedItem = tabs.Items.Cast<TabItem>().Single(item => Equals(item.Tag, "bgm"));
     await Settle();
-    var playlist = editor.Selected;
+    var selectedEditor = editor.Selected;
     // The real playlist is saved here and restored after the synthetic three-track list has been
     // used.
-    var originalPlaylist = playlist.PlaylistItems
+    var originalPlaylist = selectedEditor.PlaylistItems
         .Select(item => item.Path)
         .ToArray();
-    playlist.PlaylistItems.Clear();
+    selectedEditor.PlaylistItems.Clear();
     // Three known names make the expected order after each add, move and remove easy to spell out.
-    playlist.AddPlaylistItems(["first.wav", "second.wav", "third.wav"]);
+    selectedEditor.AddPlaylistItems(["first.wav", "second.wav", "third.wav"]);
     var bgmList = (ListBox)settings.FindName("BgmPlaylistList")!;
     // Selecting index 1, "second.wav", gives the down, up and remove buttons a middle item to act
     // on.
     bgmList.SelectedIndex = 1;
     await Settle();
     Click((Button)settings.FindName("BgmAddButton")!);
-    Assert("BGM add button appends selected files", playlist.PlaylistItems.Last().Path == decisions.Zip);
+    Assert("BGM add button appends selected files", selectedEditor.PlaylistItems.Last().Path == decisions.FileAnswer);
     Assert("BGM file picker starts in the portable media folder",
         decisions.BrowseRequests.Last() == ("audio", Path.Combine(paths.Root, "media", "bgm")));
     Click((Button)settings.FindName("BgmRemoveButton")!);
     // The file added by the picker is selected after the add, so removing it should restore the
     // original three-track list.
     Assert("BGM remove button removes added file only",
-        playlist.PlaylistItems.Select(item => item.Name).SequenceEqual(["first.wav", "second.wav", "third.wav"]));
+        selectedEditor.PlaylistItems.Select(item => item.Name).SequenceEqual(["first.wav", "second.wav", "third.wav"]));
     bgmList.SelectedIndex = 1;
     await Settle();
     Click((Button)settings.FindName("BgmDownButton")!);
     Assert("BGM down button changes selected track order",
-        playlist.PlaylistItems.Select(item => item.Name).SequenceEqual(["first.wav", "third.wav", "second.wav"]));
+        selectedEditor.PlaylistItems.Select(item => item.Name).SequenceEqual(["first.wav", "third.wav", "second.wav"]));
     Click((Button)settings.FindName("BgmUpButton")!);
     Assert("BGM up button restores selected track position",
-        playlist.PlaylistItems.Select(item => item.Name).SequenceEqual(["first.wav", "second.wav", "third.wav"]));
+        selectedEditor.PlaylistItems.Select(item => item.Name).SequenceEqual(["first.wav", "second.wav", "third.wav"]));
     Click((Button)settings.FindName("BgmRemoveButton")!);
     Assert("BGM remove button removes only selected track",
-        playlist.PlaylistItems.Select(item => item.Name).SequenceEqual(["first.wav", "third.wav"]));
-    playlist.PlaylistItems.Clear();
-    playlist.AddPlaylistItems(originalPlaylist);
+        selectedEditor.PlaylistItems.Select(item => item.Name).SequenceEqual(["first.wav", "third.wav"]));
+    selectedEditor.PlaylistItems.Clear();
+    selectedEditor.AddPlaylistItems(originalPlaylist);
     // An index of -1 clears the selection left over from the reorder checks.
-    playlist.SelectedPlaylistIndex = -1;
+    selectedEditor.SelectedPlaylistIndex = -1;
     tabs.SelectedItem = tabs.Items.Cast<TabItem>().Single(item => Equals(item.Tag, "media"));
     await Settle();
     Assert("media settings tab is labeled キャラクター", ((HeaderedContentControl)tabs.SelectedItem).Header?.ToString() == "キャラクター");
-    var defaultMediaPath = playlist.MediaPath;
+    var defaultMediaPath = selectedEditor.MediaPath;
     Click(Descendants<Button>(settings).Single(button => Equals(button.Tag?.ToString(), "MediaPath")));
     Assert("character file picker starts in portable media/images",
         decisions.BrowseRequests.Last() == ("media", Path.Combine(paths.Root, "media", "images")));
-    playlist.MediaPath = defaultMediaPath;
+    selectedEditor.MediaPath = defaultMediaPath;
     var mediaZoom = ((TextBox)settings.FindName("MediaZoomBox")!).TranslatePoint(new WinPoint(0, 0), settings);
     var mediaPan = ((TextBox)settings.FindName("MediaPanXBox")!).TranslatePoint(new WinPoint(0, 0), settings);
     Assert("character numeric fields are compact and side by side",
@@ -337,41 +337,41 @@ static partial class UiSmoke
     Assert("chime numeric fields are side by side", Math.Abs(chimeDelay.Y - chimeVolume.Y) < 2);
     tabs.SelectedItem = tabs.Items.Cast<TabItem>().Single(item => Equals(item.Tag, "chime"));
     await Settle();
-    var defaultChime = playlist.ChimePath;
+    var defaultChime = selectedEditor.ChimePath;
     Click(Descendants<Button>(settings).Single(button => Equals(button.Tag?.ToString(), "ChimePath")));
     Assert("chime file picker starts in portable media/chime",
         decisions.BrowseRequests.Last() == ("audio", Path.Combine(paths.Root, "media", "chime")));
-    playlist.ChimePath = defaultChime;
+    selectedEditor.ChimePath = defaultChime;
     var browserTab = tabs.Items.Cast<TabItem>().Single(item => Equals(item.Tag, "browser"));
     var promptTab = tabs.Items.Cast<TabItem>().Single(item => Equals(item.Tag, "prompt"));
     Assert("browser and prompt have separate tabs",
-        ((HeaderedContentControl)browserTab).Header?.ToString() == "ブラウザ"
-        && ((HeaderedContentControl)promptTab).Header?.ToString() == "プロンプト");
+        browserTab.Header?.ToString() == "ブラウザ"
+        && promptTab.Header?.ToString() == "プロンプト");
     tabs.SelectedItem = browserTab;
     await Settle();
     var browserChoice = (ComboBox)settings.FindName("BrowserChoice")!;
     var browserExecutablePanel = (FrameworkElement)settings.FindName("BrowserExecutablePanel")!;
-    var originalBrowserKind = playlist.BrowserKind;
-    var originalBrowserPath = playlist.BrowserPath;
+    var originalBrowserKind = selectedEditor.BrowserKind;
+    var originalBrowserPath = selectedEditor.BrowserPath;
     // The panel must be visible only when the browser kind is "custom".
     Assert("browser executable field is hidden unless custom is selected",
         (originalBrowserKind == "custom") ? browserExecutablePanel.Visibility == Visibility.Visible
             : browserExecutablePanel.Visibility == Visibility.Collapsed);
     browserChoice.SelectedValue = "custom";
     await Settle();
-    playlist.BrowserPath = @"C:\diagnostic\custom-browser.exe";
+    selectedEditor.BrowserPath = @"C:\diagnostic\custom-browser.exe";
     await Settle();
     Assert("custom browser selection reveals executable field", browserExecutablePanel.IsVisible);
     browserChoice.SelectedValue = "edge";
     await Settle();
     // Switching to Edge must also empty the custom path and not only hide the field.
     Assert("selected Edge overrides and clears custom executable path",
-        browserExecutablePanel.Visibility == Visibility.Collapsed && playlist.BrowserKind == "edge" && playlist.BrowserPath.Length == 0);
+        browserExecutablePanel.Visibility == Visibility.Collapsed && selectedEditor.BrowserKind == "edge" && selectedEditor.BrowserPath.Length == 0);
     browserChoice.SelectedValue = originalBrowserKind;
     await Settle();
     // Only a custom browser kind uses a path, so the original path is put back only in that case.
     if (originalBrowserKind == "custom")
-        playlist.BrowserPath = originalBrowserPath;
+        selectedEditor.BrowserPath = originalBrowserPath;
     tabs.SelectedItem = promptTab;
     await Settle();
     Assert("prompt controls appear on the separate prompt tab",
@@ -399,10 +399,10 @@ static partial class UiSmoke
     var originallySelected = editor.Selected;
     // The unfinished draft must survive a round trip to another mode and back.
     urlBox.Text = "unfinished";
-    var tabControl = (ListBox)settings.FindName("ModeTabs")!;
-    tabControl.SelectedItem = editor.Modes[1];
+    var modeTabs = (ListBox)settings.FindName("ModeTabs")!;
+    modeTabs.SelectedItem = editor.Modes[1];
     await Settle();
-    tabControl.SelectedItem = originallySelected;
+    modeTabs.SelectedItem = originallySelected;
     await Settle();
     Assert("unfinished input retained on mode switch", ((TextBox)settings.FindName("UrlBox")!).Text == "unfinished");
     // Cancel must discard the draft and return to the URL saved above.
@@ -529,9 +529,9 @@ static partial class UiSmoke
     var previousScroll = themeContent.VerticalOffset;
     Assert("theme page can scroll", previousScroll > 0);
     var themeMode = editor.Selected;
-    tabControl.SelectedItem = editor.Modes[1];
+    modeTabs.SelectedItem = editor.Modes[1];
     await Settle();
-    tabControl.SelectedItem = themeMode;
+    modeTabs.SelectedItem = themeMode;
     await Settle();
     Assert("mode switch restores section scroll", Math.Abs(themeContent.VerticalOffset - previousScroll) < 2);
     // Saving rebuilds the view, so the scroll position is checked again after the save.
@@ -645,7 +645,7 @@ static partial class UiSmoke
     // again.
     await Until(() => settings.IsLoaded);
     // Require stops the run with the editor's message if no zip was written.
-    Require(File.Exists(decisions.Zip), "Export UI failed: " + editor.Message);
+    Require(File.Exists(decisions.FileAnswer), "Export UI failed: " + editor.Message);
     Assert("export UI does not save draft settings", editor.HasChanges
         && (await repository.LoadAsync()).Data.Modes.Single(mode => mode.Id == editor.Selected.Id).Browser.StartUrl != editor.Selected.StartUrl);
     Click(Button(settings, "インポート"));
@@ -670,7 +670,7 @@ static partial class UiSmoke
     Assert("Delete and Save return to six modes", editor.Modes.Count == 6
         && (await repository.LoadAsync()).Data.Modes.Count == 6);
     // The imported ID is selected again for the conflict checks that follow.
-    tabControl.SelectedItem = editor.Modes.Single(mode => mode.Id == importedId);
+    modeTabs.SelectedItem = editor.Modes.Single(mode => mode.Id == importedId);
     await Settle();
 
     var id = editor.Selected.Id;
@@ -702,25 +702,25 @@ static partial class UiSmoke
 
     settings.Close();
     await Until(() => !settings.IsLoaded);
-    var closing = await main.ViewModel.OpenSettingsAsync();
-    var firstClosing = new SettingsWindow(main, closing, decisions);
-    firstClosing.Saved += main.ViewModel.ApplySaved;
-    firstClosing.Show();
+    var saveCloseEditor = await main.ViewModel.OpenSettingsAsync();
+    var saveCloseWindow = new SettingsWindow(main, saveCloseEditor, decisions);
+    saveCloseWindow.Saved += main.ViewModel.ApplySaved;
+    saveCloseWindow.Show();
     await Settle();
-    closing.Selected.Description = "saved via close button";
-    Click(Button(firstClosing, "保存して閉じる"));
-    await Until(() => !firstClosing.IsLoaded);
+    saveCloseEditor.Selected.Description = "saved via close button";
+    Click(Button(saveCloseWindow, "保存して閉じる"));
+    await Until(() => !saveCloseWindow.IsLoaded);
     // The description must be on disk after the window has closed.
     Assert("Save and close commits before closing", (await repository.LoadAsync()).Data.Modes
         .Single(mode => mode.Id == id).Description == "saved via close button");
 
-    var secondClosing = await main.ViewModel.OpenSettingsAsync();
-    var discarding = new SettingsWindow(main, secondClosing, decisions);
-    discarding.Show();
+    var discardEditor = await main.ViewModel.OpenSettingsAsync();
+    var discardWindow = new SettingsWindow(main, discardEditor, decisions);
+    discardWindow.Show();
     await Settle();
-    secondClosing.Selected.Description = "discarded close draft";
-    Click(Button(discarding, "設定を破棄して設定画面を閉じる"));
-    await Until(() => !discarding.IsLoaded);
+    discardEditor.Selected.Description = "discarded close draft";
+    Click(Button(discardWindow, "設定を破棄して設定画面を閉じる"));
+    await Until(() => !discardWindow.IsLoaded);
     // Both discard paths must ask for confirmation with the same explicit label and must leave the
     // saved description on disk untouched.
     Assert("Discard and close uses explicit action label and leaves disk unchanged",
@@ -728,13 +728,13 @@ static partial class UiSmoke
         && (await repository.LoadAsync()).Data.Modes
             .Single(mode => mode.Id == id).Description == "saved via close button");
 
-    var thirdClosing = await main.ViewModel.OpenSettingsAsync();
-    var discardFromCancel = new SettingsWindow(main, thirdClosing, decisions);
-    discardFromCancel.Show();
+    var cancelEditor = await main.ViewModel.OpenSettingsAsync();
+    var cancelWindow = new SettingsWindow(main, cancelEditor, decisions);
+    cancelWindow.Show();
     await Settle();
-    thirdClosing.Selected.Description = "discard from cancel button";
-    Click(Button(discardFromCancel, "取り消し"));
-    await Until(() => !discardFromCancel.IsLoaded);
+    cancelEditor.Selected.Description = "discard from cancel button";
+    Click(Button(cancelWindow, "取り消し"));
+    await Until(() => !cancelWindow.IsLoaded);
     Assert("settings cancel button confirms discard and closes with explicit label",
         decisions.LastConfirmLabel == "変更を破棄して設定画面を閉じる"
         && (await repository.LoadAsync()).Data.Modes
